@@ -1,6 +1,8 @@
 using System.Reflection;
 using Abp.AutoMapper;
 using Abp.Localization;
+using Abp.Localization.Dictionaries.Xml;
+using Abp.Localization.Sources;
 using Abp.Modules;
 using Abp.Reflection.Extensions;
 
@@ -19,6 +21,7 @@ namespace Peltafen.Compliance.RoModule
             Configuration.Authorization.Providers.Add<RoAuthorizationProvider>();
             Configuration.Features.Providers.Add<RoFeatureProvider>();
             Configuration.Notifications.Providers.Add<RoNotificationProvider>();
+            Configuration.Settings.Providers.Add<RoSettingProvider>();
 
             // Profiles in this assembly are picked up by AddMaps; RoDtoMapper then adds any
             // hand-written maps on top.

@@ -1,15 +1,21 @@
 using Abp.Application.Services;
 using Abp.Application.Services.Dto;
+using Abp.Dependency;
 using Abp.Domain.Repositories;
+using Abp.MultiTenancy;
 using Abp.Organizations;
 using Abp.Runtime.Session;
 using Abp.UI;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Peltafen.Compliance.EntityFrameworkCore;
 using Peltafen.Compliance.Ro;
+using Peltafen.Compliance.Ro.RoModule.Operational;
 using Peltafen.Compliance.RoModule.Operational;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace Peltafen.Compliance.RoModule
 {
@@ -19,6 +25,45 @@ namespace Peltafen.Compliance.RoModule
     /// </summary>
     public abstract class RoApplicationServiceBase : ApplicationService
     {
+        public IIocResolver IocResolver { get; set; }
+
+        /// <summary>
+        /// The unit of work's context; the unit of work saves and disposes it.
+        /// </summary>
+        protected Task<ComplianceDbContext> GetComplianceDbContext()
+        {
+            return Task.FromResult(CurrentUnitOfWork.GetDbContext<ComplianceDbContext>());
+        }
+
+        /// <summary>
+        /// A new context that the caller owns, saves and disposes, bound to the session's tenant.
+        /// </summary>
+        protected ComplianceDbContext GetDbContext(MultiTenancySides side)
+        {
+            return new ComplianceDbContext(IocResolver.Resolve<DbContextOptions<ComplianceDbContext>>())
+            {
+                AbpSession = AbpSession,
+                TenantId = side == MultiTenancySides.Tenant ? AbpSession.TenantId : null
+            };
+        }
+
+        /// <summary>
+        /// Records a step of an action plan's treatment in the unit of work's context, saved with it.
+        /// </summary>
+        protected void AddHistoryDetail(string planDeAccionId, RoPlanActivityHistoryAction action, string detail, string fromState, string toState)
+        {
+            CurrentUnitOfWork.GetDbContext<ComplianceDbContext>().RoPlanTreatmentDetails.Add(new RoPlanTreatmentDetail
+            {
+                RoPlanDeAccionId = planDeAccionId,
+                Accion = action,
+                Detalle = detail,
+                EstadoAnterior = fromState,
+                EstadoNuevo = toState,
+                UserId = AbpSession.UserId,
+                FechaHora = Abp.Timing.Clock.Now
+            });
+        }
+
         /// <summary>
         /// Use only from tenant-side calls; a host session has no TenantId and gets an
         /// InvalidOperationException rather than a default tenant.

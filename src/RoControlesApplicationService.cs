@@ -1,10 +1,12 @@
 using Abp.Application.Services.Dto;
 using Abp.Authorization;
 using Abp.Domain.Repositories;
+using Abp.Domain.Uow;
 using Abp.Linq.Extensions;
 using Abp.MultiTenancy;
 using Abp.ObjectMapping;
 using Abp.Organizations;
+using Abp.Runtime.Session;
 using Abp.UI;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -49,6 +51,7 @@ namespace Peltafen.Compliance.RoModule
             var tenantId = GetCurrentTenantOrCrash();
             
             using (CurrentUnitOfWork.SetTenantId(tenantId))
+            using (CurrentUnitOfWork.DisableFilter(AbpDataFilters.SoftDelete))
             {
                 var cntx = CurrentUnitOfWork.GetDbContext<ComplianceDbContext>();
 
@@ -108,7 +111,7 @@ namespace Peltafen.Compliance.RoModule
                 var riskIdsQuery = cntx.RoRiskMapEvaluations
                                         .AsNoTracking()
                                         .Where(e => control.EvaluacionesVigentes.Select(ev => ev.Id).Contains(e.Id))
-                                        .Select(e => e.RoRiskMapId);
+                                        .Select(e => e.NodeId);
 
                 // riskIdsQuery is still a query here, so the lookup is composed into one database
                 // round trip.
@@ -169,8 +172,8 @@ namespace Peltafen.Compliance.RoModule
         }
 
         /// <summary>
-        /// Creates the control when Id is null; otherwise applies the changed fields to
-        /// input.Control and syncs its organisation units.
+        /// Creates the control when Id is null; otherwise loads the tenant's stored control into
+        /// input.Control, applies the changed fields to it and syncs its organisation units.
         /// </summary>
         [HttpPost]
         [AbpAuthorize("Ro.Tenant.RiskMap.Manager")]
@@ -190,6 +193,7 @@ namespace Peltafen.Compliance.RoModule
             // taken and the control is saved.
             bool modificado = false;
 
+            input.Control = await _roControlRepository.FirstOrDefaultAsync(f => f.TenantId == tenantId && f.Id == input.Id);
             await _roControlRepository.EnsurePropertyLoadedAsync(input.Control, x => x.Organizaciones, () => CurrentUnitOfWork.GetDbContext<ComplianceDbContext>());
 
             if (input.Control.Code != input.Code)
@@ -326,9 +330,9 @@ namespace Peltafen.Compliance.RoModule
                 }
             }
 
-            // Adds an instance only for units that had none before, so listing a unit twice in the
-            // input does not duplicate an existing link.
-            foreach ( var org in organizaciones )
+            // Adds an instance only for units that had none before, and once per unit, so listing a
+            // unit twice in the input does not duplicate a link.
+            foreach ( var org in organizaciones.Distinct() )
             {
                 if (riskInstances.Any( c => c.OrganizationUnitId == org ))
                     continue;
@@ -523,7 +527,7 @@ namespace Peltafen.Compliance.RoModule
         {
             var tenantId = GetCurrentTenantOrCrash();
 
-            return await _roProcessService.CreateWorkItemWithInitialVersionFilledAsync(input.SerializedProperties);
+            return await _roProcessService.CreateControlEjecucionAsync(tenantId, AbpSession.GetUserId(), input);
         }
 
         [HttpPost]
@@ -531,7 +535,7 @@ namespace Peltafen.Compliance.RoModule
         {
             var tenantId = GetCurrentTenantOrCrash();
 
-            await _roProcessService.SaveControlEjecucionForWorkItemAsync(input.WorkFlowId, input.Version, input.Clob, input.SerializedProperties);
+            await _roProcessService.SaveControlEjecucionAsync(tenantId, AbpSession.GetUserId(), input);
         }
 
         [HttpPost]
@@ -539,7 +543,7 @@ namespace Peltafen.Compliance.RoModule
         {
             var tenantId = GetCurrentTenantOrCrash();
 
-            await _roProcessService.SaveControlEjecucionAndRegisterForWorkItemAsync(input.WorkFlowId, input.Version, input.Clob, input.SerializedProperties);
+            await _roProcessService.RegisterControlEjecucionAsync(tenantId, AbpSession.GetUserId(), input);
         }
 
         [HttpGet]
@@ -547,7 +551,7 @@ namespace Peltafen.Compliance.RoModule
         {
             var tenantId = GetCurrentTenantOrCrash();
 
-            var id = await _roProcessService.GetActiveControlEjecucionId(controlId);
+            var id = await _roProcessService.GetActiveControlEjecucionIdForControlAsync(tenantId, controlId);
 
             return id;
         }
@@ -619,7 +623,7 @@ namespace Peltafen.Compliance.RoModule
             {
                 var cntx = CurrentUnitOfWork.GetDbContext<ComplianceDbContext>();
 
-                var control = await cntx.Set<RoControl>().FirstOrDefaultAsync(c => c.TenantId == tenantId && c.Id == controlId);
+                var control = await cntx.Set<RoControl>().Include(c => c.EjecucionActiva).Include(c => c.Organizaciones).ThenInclude(o => o.OrganizationUnit).FirstOrDefaultAsync(c => c.TenantId == tenantId && c.Id == controlId);
                 
                 var selectedOUs = control.Organizaciones.Select( c => new {Id = c.Id, Name = c.Name }).ToArray();
 
@@ -632,7 +636,7 @@ namespace Peltafen.Compliance.RoModule
                 if (control.EjecucionActiva != null)
                 {
                     // Queremos acceder al pasado
-                    var workItem = await cntx.Set<RoControlEjecucion>().Include( c => c.Workflow )
+                    var workItem = await cntx.Set<RoControlEjecucion>().Include( c => c.Workflow ).Include(c => c.Organizaciones).ThenInclude(o => o.OrganizationUnit)
                                                     .FirstOrDefaultAsync(c => c.TenantId == tenantId && c.Id == control.EjecucionActiva.Id);
 
                     history = await cntx.Set<RoControlEjecucion>()

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Abp.Application.Services.Dto;
 using Abp.Authorization;
+using Abp.AutoMapper;
 using Abp.Linq.Extensions;
 using Abp.MultiTenancy;
 using Microsoft.AspNetCore.Mvc;
@@ -34,19 +35,19 @@ namespace Peltafen.Compliance.RoModule
         [HttpGet]
         public async Task<RoPlanDeAccionEditDto> GetPlanDeAccionForTreatment(string id)
         {
-            using (var context = GetComplianceDbContext()) 
+            var context = await GetComplianceDbContext();
             {
                 // FirstAsync throws when no plan has this id, so an unknown id fails the request
                 // rather than returning an empty result.
-                var plan = await context.RoPlanDeAcciones.FirstAsync(
+                var plan = await context.RoPlanesDeAccion.FirstAsync(
                     e => e.Id == id);
                 var result = new RoPlanDeAccionEditDto();
-                // Only control-management and potential-risk plans have a source record to read
-                // the material documentation from; each lookup throws if the plan has no matching
-                // record.
+                // Control-management, potential-risk, tutela and queja plans each have a source
+                // record to read the material documentation from; each lookup throws if the plan
+                // has no matching record.
                 if (plan.RoEventType==RoEventType.GestionDeControl)
                 {
-                    var control = await context.RoControlEjecucions.FirstAsync(
+                    var control = await context.RoControlEjecuciones.FirstAsync(
                         e=>e.PlanDeAccionId == plan.Id);
                     result.DocumentacionMaterial = control.DocumentacionMaterial;
                 }
@@ -56,11 +57,15 @@ namespace Peltafen.Compliance.RoModule
                         e => e.PlanDeAccionId == plan.Id);
                     result.DocumentacionMaterial = roRiskMapEvaluation.DocumentacionMaterial;
                 }
-                else
-                { 
-                    // Plans of any other event type get this fixed text as their documentation,
-                    // never a value read from the database.
-                    result.DocumentacionMaterial = "TODO 19: Crear respuesta para otros casos";
+                else if (plan.RoEventType == RoEventType.Tutelas)
+                {
+                    var tutela = await context.RoProcessTutelas.FirstAsync(e => e.PlanDeAccionId == plan.Id);
+                    result.DocumentacionMaterial = tutela.DocumentacionMaterial;
+                }
+                else if (plan.RoEventType == RoEventType.Quejas)
+                {
+                    var queja = await context.RoProcessQuejas.FirstAsync(e => e.PlanDeAccionId == plan.Id);
+                    result.DocumentacionMaterial = queja.DocumentacionMaterial;
                 }
                 return result;
                
@@ -70,17 +75,17 @@ namespace Peltafen.Compliance.RoModule
         [HttpGet]
         public async Task<RoPlanDeAccionDto> GetPlanDeAccionForView(string id)
         {
-            using (var context= GetComplianceDbContext()) 
+            var context = await GetComplianceDbContext();
             {
                 // Each lookup below uses FirstAsync, so a missing plan, document, event, declarant
                 // or coordinator throws instead of returning a partial view.
-                var plan = await context.RoPlanDeAcciones.FirstAsync(e => e.Id == id);
+                var plan = await context.RoPlanesDeAccion.FirstAsync(e => e.Id == id);
                 var document = await context.CoreDocumentFiles.FirstAsync(e => e.Id == plan.DocumentFileId);
                 var roEvento = await context.RoRiskEvents.FirstAsync(e => e.Id == plan.RoEventId);
                 // The declarant is the user who created the risk event, not the plan's own
                 // creator, which is read later from the activity history.
-                var declarant = await context.AbpUsers.FirstAsync(e => e.Id == roEvento.CreatorUserId);
-                var coordinator = await context.AbpUsers.FirstAsync(e => e.Id == plan.CoordinatorId);
+                var declarant = await context.Users.FirstAsync(e => e.Id == roEvento.CreatorUserId);
+                var coordinator = await context.Users.FirstAsync(e => e.Id == plan.CoordinatorId);
                 var result = plan.MapTo<RoPlanDeAccionDto>();
                 result.DocumentFileName = document.FileName;
                 result.DocumentToken = document.Token;
@@ -105,7 +110,7 @@ namespace Peltafen.Compliance.RoModule
                         }
                     case RoEventType.GestionDeControl:
                         {
-                            var t = await context.RoControlEjecucions.FirstAsync(e => e.PlanDeAccionId == plan.Id);
+                            var t = await context.RoControlEjecuciones.FirstAsync(e => e.PlanDeAccionId == plan.Id);
                             roProcessPlan = new RoProcessControlEjecucion(t);
                             break;
                         }
@@ -136,7 +141,7 @@ namespace Peltafen.Compliance.RoModule
                 // Every plan is expected to have a Crear history entry; FirstAsync throws if none
                 // exists, and if several exist, whichever the query returns first is used.
                 var crear = await context.RoPlanActivityHistories.Where(e => e.RoPlanDeAccionId == plan.Id && e.Accion == RoPlanActivityHistoryAction.Crear).FirstAsync();
-                var creador = await context.AbpUsers.Where(e => e.Id == crear.Username).FirstAsync();
+                var creador = await context.Users.Where(e => e.Id == crear.Username).FirstAsync();
                 result.FechaCreacion=crear.FechaHora.MapTo<HistoricoCambioEstado>().FechaHora;
                 // The creation deadline comes from the event-specific process object built in the
                 // switch above, so this line relies on that switch having assigned roProcessPlan
@@ -156,11 +161,11 @@ namespace Peltafen.Compliance.RoModule
         [HttpPost]
         public async Task RegisterExecutionOfStep1(RoPlanDeAccionStep1EditInput input) 
         {
-            using (var context = GetComplianceDbContext())
+            var context = await GetComplianceDbContext();
             {
                 // Step 1 overwrites every analysis field with the input, including nulls, and sets
                 // the state to Tratado whatever the current state is.
-                var plan = await context.RoPlanDeAcciones.FirstAsync(e => e.Id == input.Id);
+                var plan = await context.RoPlanesDeAccion.FirstAsync(e => e.Id == input.Id);
                 plan.Causa = input.Causa;
                 plan.MejoraParaMostraData = input.MejoraParaMostraData;
                 plan.MejoraParaMostraConList = input.MejoraParaMostraConList;
@@ -172,10 +177,10 @@ namespace Peltafen.Compliance.RoModule
                 plan.EficaciaDeAccionesPlanDeMejoraImplementadas = input.EficaciaDeAccionesPlanDeMejoraImplementadas;
                 plan.EficaciaDeAccionesPlanDeMejoraImplementadasDescripcion = input.EficaciaDeAccionesPlanDeMejoraImplementadasDescripcion;
                 var relatedRoEventState = RoRiskEventStateBuilder.Tratado;
-                plan.RoRiskEventState = relatedRoEventState;
-                // The state is assigned before this call, so the "from" and "to" states passed
-                // here are always the same value, Tratado; the previous state is not recorded.
+                // Recorded before the state is assigned, so the history shows the state the plan
+                // came from and Tratado.
                 AddHistoryDetail(plan.Id, RoPlanActivityHistoryAction.Tratar, "", plan.RoRiskEventState, relatedRoEventState);
+                plan.RoRiskEventState = relatedRoEventState;
                 
                 // The field changes and the state change are saved together in one call, so a
                 // failure here persists neither.
@@ -189,22 +194,21 @@ namespace Peltafen.Compliance.RoModule
         [HttpPost]
         public async Task RegisterExecutionOfStep2(RoPlanDeAccionStep2EditInput input)
         {
-            using (var context = GetComplianceDbContext())
+            var context = await GetComplianceDbContext();
             {
                 // Step 2 overwrites the corrective-action fields and moves the plan to
                 // PendienteDeConclusion; nothing here checks that step 1 was recorded first.
-                var plan = await context.RoPlanDeAcciones.FirstAsync(e => e.Id == input.Id);
+                var plan = await context.RoPlanesDeAccion.FirstAsync(e => e.Id == input.Id);
                 plan.AccionesCorrectivasPropuestas = input.AccionesCorrectivasPropuestas;
                 plan.MecanismosVerificacionEficacia = input.MecanismosVerificacionEficacia;
                 plan.RelatedDocumentsToPlan = input.RelatedDocumentsToPlan;
                 plan.PlannedEndDate = input.PlannedEndDate;
                 plan.ResponsiblePartnerUserId = input.ResponsiblePartnerUserId;
                 var relatedRoEventState = RoRiskEventStateBuilder.PendienteDeConclusion;
-                plan.RoRiskEventState = relatedRoEventState;
-                // The state is overwritten just above, so both state arguments here are
-                // PendienteDeConclusion and the history does not show the state the plan came
-                // from.
+                // Recorded before the state is assigned, so the history shows the state the plan
+                // came from and PendienteDeConclusion.
                 AddHistoryDetail(plan.Id, RoPlanActivityHistoryAction.Accionar, "", plan.RoRiskEventState, relatedRoEventState);
+                plan.RoRiskEventState = relatedRoEventState;
                 await context.SaveChangesAsync();
 
             }

@@ -1,4 +1,4 @@
-using Abp.Domain.Entities.Events;
+using Abp.Events.Bus.Entities;
 using Abp.Domain.Services;
 using Abp.EntityFrameworkCore;
 using Abp.MultiTenancy;
@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using Peltafen.Compliance.Authorization.Users;
 using Peltafen.Compliance.EntityFrameworkCore;
 using Peltafen.Compliance.OrganizationUnitEx;
+using Peltafen.Compliance.Ro.RoModule.Operational;
 using Peltafen.Compliance.RoModule.Operational;
 using Peltafen.Compliance.RoModule.Parametrization;
 using Peltafen.Compliance.RoModule.Universal;
@@ -30,7 +31,7 @@ namespace Peltafen.Compliance.RoModule
             var cntx = await GetDbContextAsync();
             var user = await GetUserWithAccessAsync(cntx, userId, tenantId);
             var name = string.Format("Execution of Control {0} for {1}", input.ControlId, input.FechaProgramada);
-            var control = await cntx.Controles.SingleAsync(x => x.TenantId == tenantId && x.ID == input.ControlId);
+            var control = await cntx.RoControls.SingleAsync(x => x.TenantId == tenantId && x.Id == input.ControlId);
             var ejec = new RoControlEjecucion
             {
                 TenantId = tenantId,
@@ -47,7 +48,7 @@ namespace Peltafen.Compliance.RoModule
 
             // The execution is only added here; its Id is not final until the SaveChangesAsync
             // below, so the link and event must come after it.
-            await cntx.ControlEjecuciones.AddAsync(ejec);
+            await cntx.RoControlEjecuciones.AddAsync(ejec);
 
             // Warn from appropriate accesses associated with the organizational unit being created
             var notifyClient = await SetClosestAssignment(tenantId, control.UnidadOrganizativaId, ejec.UserId);
@@ -86,11 +87,11 @@ namespace Peltafen.Compliance.RoModule
             var cntx = await GetDbContextAsync();
             // Loaded only so that an unknown control throws instead of returning null; SingleAsync
             // also throws if the tenant has two controls with the same ID.
-            var control = await cntx.Controles.SingleAsync(x => x.TenantId == tenantId && x.ID == controlId);
+            var control = await cntx.RoControls.SingleAsync(x => x.TenantId == tenantId && x.Id == controlId);
             // The active set mixes named constants with literal state ids; a new in-progress state
             // must be added here or executions in it are treated as inactive.
             var activeStates = new[] { Constants.RO_CTRL_EJEC_NUEVO, Constants.RO_CTRL_EJEC_STEP1, Constants.RO_CTRL_EJEC_STEP2, Constants.RO_STATUS_TO_BE_APPROVED, Constants.RO_STATUS_REJECTED, "RO.CON.OPD.EXE.STP3.DU", "RO.CON.OPD.EXE.STP3.EF", "RO.CON.OPD.EXE.STP4.APR", "RO.CON.OPD.EXE.STP4.DU" };
-            var query = cntx.ControlEjecuciones.AsNoTracking().Where(x => x.TenantId == tenantId && x.ControlId == controlId && activeStates.Contains(x.EstadoOperandoId)) as IQueryable<RoControlEjecucion>;
+            var query = cntx.RoControlEjecuciones.AsNoTracking().Where(x => x.TenantId == tenantId && x.ControlId == controlId && activeStates.Contains(x.EstadoOperandoId)) as IQueryable<RoControlEjecucion>;
             // Returns the first matching Id or null when the control has no execution in any of
             // the listed active states; with several active executions, which one comes back
             // depends on database order, since no ordering is applied.
@@ -101,10 +102,10 @@ namespace Peltafen.Compliance.RoModule
         {
             var cntx = await GetDbContextAsync();
             var user = await GetUserWithAccessAsync(cntx, userId, tenantId);
-            var ejec = await cntx.ControlEjecuciones.SingleAsync(x => x.TenantId == tenantId && x.Id == input.OperandId);
+            var ejec = await cntx.RoControlEjecuciones.SingleAsync(x => x.TenantId == tenantId && x.Id == input.OperandId);
             
             // Workflow evaluation
-            var control = await cntx.Controles.SingleAsync(x => x.TenantId == tenantId && x.ID == ejec.ControlId);
+            var control = await cntx.RoControls.SingleAsync(x => x.TenantId == tenantId && x.Id == ejec.ControlId);
             ejec.Status = RoOperandStates.Completed.ToString();
             ejec.EstadoOperandoId = input.EstadoOperandoId;
 
@@ -132,7 +133,7 @@ namespace Peltafen.Compliance.RoModule
             // nothing.
             await cntx.SaveChangesAsync();
 
-            var notification = $"Control execution {ejec.UnidadOrganizativaId}/{control.Codigo}/{ejec.FechaProgramada} saved.";
+            var notification = $"Control execution {ejec.UnidadOrganizativaId}/{control.Code}/{ejec.FechaProgramada} saved.";
             await PublishUserNotification(tenantId, notifyClient, notification);
         }
 
@@ -140,7 +141,7 @@ namespace Peltafen.Compliance.RoModule
         {
             var cntx = await GetDbContextAsync();
             var user = await GetUserWithAccessAsync(cntx, userId, tenantId);
-            var ejec = await cntx.ControlEjecuciones.SingleAsync(x => x.TenantId == tenantId && x.Id == input.OperandId);
+            var ejec = await cntx.RoControlEjecuciones.SingleAsync(x => x.TenantId == tenantId && x.Id == input.OperandId);
 
             // Unlike Register, saving keeps Status and dates unchanged and only moves the state
             // and stores the evaluation text.
@@ -150,8 +151,8 @@ namespace Peltafen.Compliance.RoModule
             var notifyClient = await GetNotificationClientAsync(ejec.TenantId, ejec.UnidadOrganizativaId, ejec.Id);
             await cntx.SaveChangesAsync();
 
-            var control = await cntx.Controles.SingleAsync(x => x.TenantId == tenantId && x.ID == ejec.ControlId);
-            var notification = $"Control execution {ejec.UnidadOrganizativaId}/{control.Codigo}/{ejec.FechaProgramada} saved.";
+            var control = await cntx.RoControls.SingleAsync(x => x.TenantId == tenantId && x.Id == ejec.ControlId);
+            var notification = $"Control execution {ejec.UnidadOrganizativaId}/{control.Code}/{ejec.FechaProgramada} saved.";
             await PublishUserNotification(tenantId, notifyClient, notification);
         }
 
@@ -159,7 +160,7 @@ namespace Peltafen.Compliance.RoModule
         {
             var cntx = await GetDbContextAsync();
             var user = await GetUserWithAccessAsync(cntx, userId, tenantId);
-            var plan = await cntx.PlanDeAccions.SingleAsync(x => x.TenantId == tenantId && x.Id == input.OperandId);
+            var plan = await cntx.RoPlanesDeAccion.SingleAsync(x => x.TenantId == tenantId && x.Id == input.OperandId);
 
             plan.EstadoOperandoId = input.EstadoOperandoId;
 
@@ -182,7 +183,7 @@ namespace Peltafen.Compliance.RoModule
         {
             var cntx = await GetDbContextAsync();
             var user = await GetUserWithAccessAsync(cntx, userId, tenantId);
-            var plan = await cntx.PlanDeAccions.SingleAsync(x => x.TenantId == tenantId && x.Id == input.OperandId);
+            var plan = await cntx.RoPlanesDeAccion.SingleAsync(x => x.TenantId == tenantId && x.Id == input.OperandId);
 
             plan.EstadoOperandoId = input.EstadoOperandoId;
 
@@ -205,7 +206,7 @@ namespace Peltafen.Compliance.RoModule
 
             // Throws if more than one execution points to this plan; no linked execution is
             // allowed and skips the block.
-            var ejec = await cntx.ControlEjecuciones.SingleOrDefaultAsync(x => x.TenantId == tenantId && x.PlanDeAccionId == input.OperandId);
+            var ejec = await cntx.RoControlEjecuciones.SingleOrDefaultAsync(x => x.TenantId == tenantId && x.PlanDeAccionId == input.OperandId);
 
             if (ejec != null)
             {
@@ -255,7 +256,7 @@ namespace Peltafen.Compliance.RoModule
             var user = await GetUserWithAccessAsync(cntx, userId, tenantId);
 
             var name = string.Format("Evaluation for {0}", input.RiskId);
-            var risk = await cntx.RiskMaps.SingleAsync(x => x.TenantId == tenantId && x.ID == input.RiskId);
+            var risk = await cntx.RoRiskMaps.SingleAsync(x => x.TenantId == tenantId && x.Id == input.RiskId);
 
             var eval = new RoRiskMapEvaluation
             {
@@ -263,15 +264,15 @@ namespace Peltafen.Compliance.RoModule
                 Status = RoOperandStates.Created.ToString(),
                 Nombre = name,
                 UserId = user.Id,
-                RiskId = input.RiskId,              
+                NodeId = input.RiskId,              
                 EstadoOperandoId = Constants.RO_RISK_EVAL_STEP1
 
             };
 
-            await cntx.RiskMapEvaluations.AddAsync(eval);
+            await cntx.RoRiskMapEvaluations.AddAsync(eval);
 
             // Save User's first Activity Log
-            var systemLogs = new string[] { string.Format("Evaluation {0} on {1} available", eval.RiskId, eval.Created) };
+            var systemLogs = new string[] { string.Format("Evaluation {0} on {1} available", eval.NodeId, eval.CreationTime) };
             await AddUserActivityAsync(cntx, eval, user, systemLogs);
             // Saved before the link and event so the evaluation has its generated Id.
             await cntx.SaveChangesAsync();
@@ -296,12 +297,12 @@ namespace Peltafen.Compliance.RoModule
         {
             var cntx = await GetDbContextAsync();
             // Throws for an unknown risk rather than reporting "no active evaluation".
-            var risk = await cntx.RiskMaps.SingleAsync(x => x.TenantId == tenantId && x.ID == riskId);
+            var risk = await cntx.RoRiskMaps.SingleAsync(x => x.TenantId == tenantId && x.Id == riskId);
 
             var activeStates = new[] { Constants.RO_RISK_EVAL_NUEVA, Constants.RO_RISK_EVAL_STEP1, Constants.RO_RISK_EVAL_STEP2, "RO.CON.EMR.EVA.STP3.DU", "RO.CON.EMR.EVA.STP3.EF" };
             // Same rule as for control executions: null when nothing is active, and no ordering,
             // so any one of several active evaluations may be returned.
-            var eval = await cntx.RiskMapEvaluations.AsNoTracking().Where(x => x.TenantId == tenantId && activeStates.Contains(x.EstadoOperandoId) && x.RiskId == riskId)
+            var eval = await cntx.RoRiskMapEvaluations.AsNoTracking().Where(x => x.TenantId == tenantId && activeStates.Contains(x.EstadoOperandoId) && x.NodeId == riskId)
                 .Select(x => x.Id).FirstOrDefaultAsync();
 
             return eval;
@@ -320,7 +321,7 @@ namespace Peltafen.Compliance.RoModule
             if (parentId == null)
                 return null;
 
-            var parentRisk = await cntx.RiskMaps.SingleAsync(x => x.TenantId == tenantId && x.ID == parentId);
+            var parentRisk = await cntx.RoRiskMaps.SingleAsync(x => x.TenantId == tenantId && x.Id == parentId);
 
             // Walks up the risk map until an ancestor has a responsible unit; the node's own value
             // is never read, only its parents'. Returns null when the root is reached without one.
@@ -339,7 +340,7 @@ namespace Peltafen.Compliance.RoModule
             if (parentId == null)
                 return "";
 
-            var parentRisk = await cntx.RiskMaps.SingleAsync(x => x.TenantId == tenantId && x.ID == parentId);
+            var parentRisk = await cntx.RoRiskMaps.SingleAsync(x => x.TenantId == tenantId && x.Id == parentId);
 
             // Same upward walk for the workflow definition; the result is an empty string, not
             // null, when no ancestor defines one.
@@ -350,7 +351,7 @@ namespace Peltafen.Compliance.RoModule
         {
             var cntx = await GetDbContextAsync();
             var user = await GetUserWithAccessAsync(cntx, userId, tenantId);
-            var eval = await cntx.RiskMapEvaluations.SingleAsync(x => x.TenantId == tenantId && x.Id == input.OperandId);
+            var eval = await cntx.RoRiskMapEvaluations.SingleAsync(x => x.TenantId == tenantId && x.Id == input.OperandId);
 
             // Any transition other than the finish transition puts the evaluation into the
             // approval state.
@@ -361,7 +362,7 @@ namespace Peltafen.Compliance.RoModule
 
             eval.EstadoOperandoId = activeWorkflowId;
 
-            var risk = await cntx.RiskMaps.SingleOrDefaultAsync(x => x.TenantId == tenantId && x.ID == eval.RiskId);
+            var risk = await cntx.RoRiskMaps.SingleOrDefaultAsync(x => x.TenantId == tenantId && x.Id == eval.NodeId);
             
             // Workflow evaluation
             var now = Clock.Now;
@@ -386,13 +387,15 @@ namespace Peltafen.Compliance.RoModule
                 TenantId = tenantId,
                 Status = RoOperandStates.Created.ToString(),
                 Nombre = $"Risk Management Plan {eval.Nombre}",
-                RiskId = eval.RiskId,
+                RiskId = eval.NodeId,
+                RoEventType = RoEventType.RoPotenciales,
                 RiskMapEvalId = input.OperandId,
                 UserId = 1,
                 EstadoOperandoId = Constants.RO_PLAN_ACTION_STEP1            
             };
             
-            await cntx.PlanDeAccions.AddAsync(planDeAccion);
+            await cntx.RoPlanesDeAccion.AddAsync(planDeAccion);
+            eval.PlanDeAccionId = planDeAccion.Id;
 
             // Goes through the units of the acting user; if several members hold a role ending in
             // LevelProcessManager, the last one found becomes the recipient.
@@ -408,8 +411,8 @@ namespace Peltafen.Compliance.RoModule
 
             var users = systemUserId == null ? new List<Abp.UserIdentifier>() : new List<Abp.UserIdentifier>() { new Abp.UserIdentifier(planDeAccion.TenantId, systemUserId.Value) };
 
-            // The plan is not saved yet, so its Id here is still the unsaved value and the link
-            // does not point to the final record.
+            // The plan is not saved yet, but its Id was given on Add, so the link points to the
+            // record saved below.
             var url = EntityRoutesHelper.Get(nameof(RoPlanDeAccion), $"{planDeAccion.Id}", $"{planDeAccion.Nombre}");
             var message = $"A new unassigned action plan has been created.";
             await PublishNotification("RoPlanDeAccion", message, new Abp.UserIdentifier(null, 1), url);
@@ -426,7 +429,7 @@ namespace Peltafen.Compliance.RoModule
         {
             var cntx = await GetDbContextAsync();
             var user = await GetUserWithAccessAsync(cntx, userId, tenantId);
-            var eval = await cntx.RiskMapEvaluations.SingleAsync(x => x.TenantId == tenantId && x.Id == input.OperandId);
+            var eval = await cntx.RoRiskMapEvaluations.SingleAsync(x => x.TenantId == tenantId && x.Id == input.OperandId);
             // Only the evaluation text is stored; state and dates are left unchanged.
             await SaveClob<RoRiskMapEvaluation>(cntx, eval.TenantId, eval.Id, input.Evaluation);
             await cntx.SaveChangesAsync();
@@ -516,7 +519,7 @@ namespace Peltafen.Compliance.RoModule
                 Description = String.Join(@$", {Environment.NewLine}", messages.Skip(1).ToArray()),
                 SystemLog = $"{log} UTC",
                 Tipo = noteType,
-                Created = now,
+                CreationTime = now,
                 UnidadOrganizativaId = note.UnidadOrganizativaId,
                 Status = RoOperandStates.Created.ToString(),
                 Participants = new List<RoWorkItemParticipant>

@@ -12,6 +12,7 @@ using Abp.Domain.Repositories;
 using Abp.EntityFrameworkCore;
 using Abp.MultiTenancy;
 using Abp.ObjectMapping;
+using Abp.Runtime.Session;
 using Peltafen.Compliance.Commons;
 using Peltafen.Compliance.Chart;
 using Peltafen.Compliance.EntityFrameworkCore;
@@ -50,7 +51,7 @@ namespace Peltafen.Compliance.RoModule
             // clients must handle a null result.
             if (await AllowedToEditNode())
             {
-                using var cntx = GetDbContext(MultiTenancySide.Tenant);
+                using var cntx = GetDbContext(MultiTenancySides.Tenant);
                 // The node is loaded without tracking, so an update has to attach it again with
                 // Update, which marks every column as modified.
                 var node = await cntx.RoRiskMaps.Include(n => n.DomNode).AsNoTracking().FirstOrDefaultAsync(n => n.Id == input.Id);
@@ -78,11 +79,8 @@ namespace Peltafen.Compliance.RoModule
 
                 if (isNew)
                 {
-                    // An assessable node gets a Probability avatar in the first slot instead of
-                    // Impact, so its list holds two Probability avatars and no Impact avatar.
-                    // Later lookups that call First on the Impact score type will throw for such a
-                    // node.
-                    var impactAvatar = RoTaxonomyAvatarHelper.Instance.GetInitialAvatar(tenantId, node.IsAssessable ? Peltafen.Compliance.RoModule.Ro.RiskScoreType.Probability : Peltafen.Compliance.RoModule.Ro.RiskScoreType.Impact);
+                    // Every new node gets one Impact, one Probability and one Risk avatar.
+                    var impactAvatar = RoTaxonomyAvatarHelper.Instance.GetInitialAvatar(tenantId, Peltafen.Compliance.RoModule.Ro.RiskScoreType.Impact);
                     var probabilityAvatar = RoTaxonomyAvatarHelper.Instance.GetInitialAvatar(tenantId, Peltafen.Compliance.RoModule.Ro.RiskScoreType.Probability);
                     var riskAvatar = RoTaxonomyAvatarHelper.Instance.GetInitialAvatar(tenantId, Peltafen.Compliance.RoModule.Ro.RiskScoreType.Risk);
 
@@ -193,7 +191,7 @@ namespace Peltafen.Compliance.RoModule
             // and the release date is the server's local time.
             if (await AllowedToEditNode())
             {
-                using var cntx = GetDbContext(MultiTenancySide.Tenant);
+                using var cntx = GetDbContext(MultiTenancySides.Tenant);
 
                 var newRisk = ObjectMapper.Map<RoRiskMap>(input);
                
@@ -218,7 +216,7 @@ namespace Peltafen.Compliance.RoModule
         {
             if (await AllowedToEditNode())
             {
-                using var cntx = GetDbContext(MultiTenancySide.Tenant);
+                using var cntx = GetDbContext(MultiTenancySides.Tenant);
                 // Deletion is soft and only sets IsDeleted, so RecoverRiskMapNode can undo it. An
                 // unknown id gives a null node, and the next line then throws.
                 var node = await cntx.RoRiskMaps.Where(n => n.Id == input.Id).Include(rm => rm.ProcessControls).FirstOrDefaultAsync();
@@ -230,7 +228,7 @@ namespace Peltafen.Compliance.RoModule
         [HttpGet]
         public async Task<RoRiskMapDto[]> GetBranch(string parentId)
         {
-            using var cntx = GetDbContext(MultiTenancySide.Tenant);
+            using var cntx = GetDbContext(MultiTenancySides.Tenant);
 
             var include = new string[] { nameof(RoRiskMap.ProcessControls) };
             var branch = await RoShared.GetRiskMapSubtree(cntx, parentId, noTracking: true, loadIncludes: include);
@@ -239,7 +237,7 @@ namespace Peltafen.Compliance.RoModule
 
         [HttpGet]
         public async Task<RoControlDto[]> GetControlesAsociadosAlRiesgo(string riskId) {
-            using var cntx = GetDbContext(MultiTenancySide.Tenant);
+            using var cntx = GetDbContext(MultiTenancySides.Tenant);
 
             // This query is not executed on its own. It is composed into the Contains filter
             // below, so both run as one database query.
@@ -257,7 +255,7 @@ namespace Peltafen.Compliance.RoModule
                 // Matches each control with its execution for this risk. If several executions
                 // exist for the same control, the first one returned wins, and no order is
                 // applied.
-                var ce = ctrlEjec.FirstOrDefault(ce => ce.RiskId == riskId && ce.ProcessControlId == c.Id);
+                var ce = ctrlEjec.FirstOrDefault(ce => ce.RiskId == riskId && ce.ControlId == c.Id);
                 if (ce != null)
                 {
                     c.ControlExecutionId = ce.Id;
@@ -272,7 +270,7 @@ namespace Peltafen.Compliance.RoModule
         [HttpGet]
         public async Task<RoRiskMapDto> GetRiskMapNode(EntityDto<string> input)
         {
-            using var cntx = GetDbContext(MultiTenancySide.Tenant);
+            using var cntx = GetDbContext(MultiTenancySides.Tenant);
 
             var include = new string[] { nameof(RoRiskMap.TaxonomyAvatars), nameof(RoRiskMap.RiskMapNodeTypifications) };
             var node = await cntx.RoRiskMaps.AsNoTracking().Include(include).FirstOrDefaultAsync(n => n.Id == input.Id);
@@ -282,7 +280,7 @@ namespace Peltafen.Compliance.RoModule
             // is null, default avatars are built in memory only and never saved.
             if (node != null && node.TaxonomyAvatars == null)
             {
-                var impactAvatar = RoTaxonomyAvatarHelper.Instance.GetInitialAvatar(tenantId, node.IsAssessable ? Peltafen.Compliance.RoModule.Ro.RiskScoreType.Probability : Peltafen.Compliance.RoModule.Ro.RiskScoreType.Impact);
+                var impactAvatar = RoTaxonomyAvatarHelper.Instance.GetInitialAvatar(tenantId, Peltafen.Compliance.RoModule.Ro.RiskScoreType.Impact);
                 var probabilityAvatar = RoTaxonomyAvatarHelper.Instance.GetInitialAvatar(tenantId, Peltafen.Compliance.RoModule.Ro.RiskScoreType.Probability);
                 var riskAvatar = RoTaxonomyAvatarHelper.Instance.GetInitialAvatar(tenantId, Peltafen.Compliance.RoModule.Ro.RiskScoreType.Risk);
 
@@ -305,7 +303,7 @@ namespace Peltafen.Compliance.RoModule
         [HttpPost]
         public async Task<RoRiskMapNodeEditDto> GetRiskMapNodeEditData(RoRiskMapNodeEditInput input)
         {
-            using var cntx = GetDbContext(MultiTenancySide.Tenant);
+            using var cntx = GetDbContext(MultiTenancySides.Tenant);
             var map = input.WithId;
             RoRiskMap node;
             // Without WithId an empty unsaved node is returned, so the form still gets every
@@ -333,7 +331,7 @@ namespace Peltafen.Compliance.RoModule
                 TypeValues = ObjectMapper.Map<Commons.DescriptiveDto[]>(div),
                 Owners = ObjectMapper.Map<Universal.RoOrgUnitListDto[]>(orgUnits),
                 Controls = ObjectMapper.Map<RoControlDto[]>(controls),
-                WorkflowDefinitions = ObjectMapper.Map<RoWorkflowDefinitionDto[]>(await cntx.RoWorkflowDefinitions.Include(ou => ou.ConsolidatedGroup).ToArrayAsync())
+                WorkflowDefinitions = ObjectMapper.Map<RoWorkflowDefinitionDto[]>(await cntx.WorkflowDefinitions.Include(ou => ou.ConsolidatedGroup).ToArrayAsync())
 
             };
 
@@ -389,7 +387,7 @@ namespace Peltafen.Compliance.RoModule
         [HttpGet]
         public async Task<ChartDataWithSeries[]> GetRiskMapNodeEvolution(EntityDto<string> input)
         {
-            using var cntx = GetDbContext(MultiTenancySide.Tenant);
+            using var cntx = GetDbContext(MultiTenancySides.Tenant);
 
             // The loaded node is not used. The charts are built from input.Id alone.
             var node = await cntx.RoRiskMaps.FindAsync(input.Id as object);
@@ -427,7 +425,7 @@ namespace Peltafen.Compliance.RoModule
         [HttpGet]
         public async Task<RoRiskMapDto[]> GetRiskMapPathForNode(EntityDto<string> input)
         {
-            using var cntx = GetDbContext(MultiTenancySide.Tenant);
+            using var cntx = GetDbContext(MultiTenancySides.Tenant);
 
             // An unknown id gives a null node, and reading ParentId on the next line then throws.
             var node = await cntx.RoRiskMaps.FindAsync(input.Id);
@@ -456,7 +454,7 @@ namespace Peltafen.Compliance.RoModule
                 return new RoRiskMapDto[] { };
             }
 
-            using var cntx = GetDbContext(MultiTenancySide.Tenant);
+            using var cntx = GetDbContext(MultiTenancySides.Tenant);
 
             var children = cntx.RoRiskMaps.AsNoTracking().Where(n => n.ParentId == input.Id && (input.IncludeDeleted || !n.IsDeleted));
 
@@ -469,7 +467,7 @@ namespace Peltafen.Compliance.RoModule
         [HttpPost]
         public async Task<RoRiskMapDto[]> GetTreeFiltered(RoGetTreeInput input)
         {
-            using var cntx = GetDbContext(MultiTenancySide.Tenant);
+            using var cntx = GetDbContext(MultiTenancySides.Tenant);
 
             var node = await cntx.RoRiskMaps.AsNoTracking().FirstOrDefaultAsync(n => n.Id == input.Id);
 
@@ -521,7 +519,7 @@ namespace Peltafen.Compliance.RoModule
 
         public async Task<RoRiskMapDto[]> GetTreeForNode(string id)
         {
-            using var cntx = GetDbContext(MultiTenancySide.Tenant);
+            using var cntx = GetDbContext(MultiTenancySides.Tenant);
 
             var foundNodes = new List<RoRiskMap>();
 
@@ -555,7 +553,7 @@ namespace Peltafen.Compliance.RoModule
         {
             if (await AllowedToEditNode())
             {
-                using var cntx = GetDbContext(MultiTenancySide.Tenant);
+                using var cntx = GetDbContext(MultiTenancySides.Tenant);
                 var node = await cntx.RoRiskMaps.FindAsync(input.Id);
                 node.IsDeleted = false;
                 await cntx.SaveChangesAsync();
@@ -567,14 +565,14 @@ namespace Peltafen.Compliance.RoModule
         /// </summary>
         public async Task<RoWorkItemCreationResult> CreateEvaluation(RoCreateRiskEvaluationEditInput input)
         {
-            var res = await _roProcessService.CreateOrUpdateProcessInstanceWorkItem(input);
+            var res = await _roProcessService.CreateRiskEvaluationAsync(GetCurrentTenantOrCrash(), AbpSession.GetUserId(), input);
             return res;
         }
 
         [HttpGet]
         public async Task<string> FindWorstChildEvaluationIdOfRiskNode(string id)
         {
-            using var cntx = GetDbContext(MultiTenancySide.Tenant);
+            using var cntx = GetDbContext(MultiTenancySides.Tenant);
 
             // Returns the first active evaluation for the node, with no ordering. The loaded
             // includes do not affect the returned id.
@@ -591,7 +589,7 @@ namespace Peltafen.Compliance.RoModule
         [HttpGet]
         public async Task<string> GetActiveRiskEvaluation(string riskId)
         {
-            using var cntx = GetDbContext(MultiTenancySide.Tenant);
+            using var cntx = GetDbContext(MultiTenancySides.Tenant);
 
             // Only evaluations created in the current calendar year, by server local time, count
             // as active here.
@@ -603,7 +601,7 @@ namespace Peltafen.Compliance.RoModule
         [HttpGet]
         public async Task<RoCreateRiskEvaluationEditDto> GetCreateEvaluationDialogData(string riskId)
         {
-            using var cntx = GetDbContext(MultiTenancySide.Tenant);
+            using var cntx = GetDbContext(MultiTenancySides.Tenant);
 
             var risk = await cntx.RoRiskMaps.Where(rm => rm.Id == riskId)
                 .Include(rm => rm.TaxonomyAvatars)
@@ -642,19 +640,19 @@ namespace Peltafen.Compliance.RoModule
         [HttpGet]
         public async Task<RoRiskEvaluationDto> GetEvaluationForTreatment(string id)
         {
-            using var cntx = GetDbContext(MultiTenancySide.Tenant);
+            using var cntx = GetDbContext(MultiTenancySides.Tenant);
             // The hierarchy is followed from risk to parent to grandparent. Any missing level, or
             // an unknown id, throws below.
-            var eval = (await cntx.RoRiskMapEvaluations.Where(re => re.Id == id).Include(re => re.Node.Parent.Node.Parent).AsNoTracking().FirstOrDefaultAsync());
+            var eval = (await cntx.RoRiskMapEvaluations.Where(re => re.Id == id).Include(re => re.Node.Parent.Parent).AsNoTracking().FirstOrDefaultAsync());
             
             var ret = new RoRiskEvaluationDto
             {
-                Mitigat = eval.Node.Parent.Node.Parent.Name,
+                Mitigat = eval.Node.Parent.Parent.Name,
                 Category = eval.Node.Parent.Name,
                 Risk = eval.Node.Name,
                 Periodicity = eval.Node.Parent.Periodicity,
-                MagnitudeResidual = eval.InherentMagnitude.ToString(),
-                ProbabilityResidual = eval.InherentProbability.ToString()
+                MagnitudeResidual = eval.ConsolidatedMagnitude.ToString(),
+                ProbabilityResidual = eval.ConsolidatedProbability.ToString()
             };
           
             return ret;
@@ -663,7 +661,7 @@ namespace Peltafen.Compliance.RoModule
         [HttpGet]
         public async Task<RoRiskMapEvaluationDto[]> GetEvaluationHistoryFromEvaluation(EntityDto<string> input)
         {
-            using var cntx = GetDbContext(MultiTenancySide.Tenant);
+            using var cntx = GetDbContext(MultiTenancySides.Tenant);
             var evaluation = await cntx.RoRiskMapEvaluations.FindAsync(input.Id);
 
             // Audit logs are filtered in memory after loading every evaluation of the node. Only
@@ -683,7 +681,7 @@ namespace Peltafen.Compliance.RoModule
         {
             // Modification properties are filled before the workflow task is completed.
             input.FillMissingModificationProps();
-            await _roProcessService.CompleteTask(input);
+            await _roProcessService.SaveRiskEvaluationAsync(GetCurrentTenantOrCrash(), AbpSession.GetUserId(), input);
         }
 
         #endregion
@@ -700,7 +698,7 @@ namespace Peltafen.Compliance.RoModule
             // Modification properties are filled before the evaluation is registered in the
             // process service.
             input.FillMissingModificationProps();
-            await _roProcessService.RegisterEvaluation(input);
+            await _roProcessService.RegisterRiskEvaluationAsync(GetCurrentTenantOrCrash(), AbpSession.GetUserId(), input);
 
         }
     }

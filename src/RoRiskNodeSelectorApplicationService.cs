@@ -37,7 +37,7 @@ namespace Peltafen.Compliance.RoModule
         public async Task<RoRiskMapNodeOption[]> GetChildren(string id)
         {
             var children = await _roRiskMapRepository.GetAll()
-                .Where(e => e.TenantId == AbpSession.GetTenantId() && e.ParendId == id)
+                .Where(e => e.TenantId == AbpSession.GetTenantId() && e.ParentId == id)
                 .ToArrayAsync();
 
             return children.Select(e => new RoRiskMapNodeOption(e)).ToArray();
@@ -92,14 +92,14 @@ namespace Peltafen.Compliance.RoModule
             result.Add(node);
 
             // Nodes directly under the default root id add no siblings and no parent.
-            if (node.ParendId == RoConsts.DefaultRootEntryId.ToString()) return;
+            if (node.ParentId == RoConsts.DefaultRootEntryId.ToString()) return;
 
             // This parent lookup has no tenant filter, unlike the sibling query below.
-            var parent = await _roRiskMapRepository.FirstOrDefaultAsync(e => e.Id == node.ParendId);
+            var parent = await _roRiskMapRepository.FirstOrDefaultAsync(e => e.Id == node.ParentId);
             // Siblings are added so each expanded level shows its full list, not just the path to
             // the node.
             var children = await _roRiskMapRepository.GetAll()
-                .Where(e => e.TenantId == AbpSession.GetTenantId() && e.ParendId == node.ParendId)
+                .Where(e => e.TenantId == AbpSession.GetTenantId() && e.ParentId == node.ParentId)
                 .ToArrayAsync();
 
             foreach (var item in children)

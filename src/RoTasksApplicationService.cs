@@ -25,7 +25,7 @@ namespace Peltafen.Compliance.RoModule
 
             // Pending means assigned to the current user in this tenant and whose activity
             // workflow has State 1.
-            var baseQuery = context.RoControlesEjecucion.AsNoTracking().Where(e => e.TenantId == tenantId && e.ResponsibleUserId == userId && e.RiskEvaluation.Activity.Workflow.State == 1);
+            var baseQuery = context.RoControlEjecuciones.AsNoTracking().Where(e => e.TenantId == tenantId && e.ResponsibleUserId == userId && e.RiskEvaluation.Activity.Workflow.State == 1);
 
             // Filters are applied before counting, so the total matches the filtered set and not
             // only the current page.
@@ -85,7 +85,7 @@ namespace Peltafen.Compliance.RoModule
 
             // Same pending rules as the paged lists, but without extra filters, so these counts
             // can exceed a filtered list's total.
-            var pendingControles = await context.RoControlesEjecucion.Where(e => e.TenantId == tenantId && e.ResponsibleUserId == AbpSession.UserId && e.RiskEvaluation.Activity.Workflow.State == 1).CountAsync();
+            var pendingControles = await context.RoControlEjecuciones.Where(e => e.TenantId == tenantId && e.ResponsibleUserId == AbpSession.UserId && e.RiskEvaluation.Activity.Workflow.State == 1).CountAsync();
             var pendingPlanes = await context.RoPlanesDeAccion.Where(e => e.TenantId == tenantId && e.ResponsibleId == AbpSession.UserId && e.Evaluacion.Activity.Workflow.State == 1).CountAsync();
             var pendingEvals = await context.RoRiskMapEvaluations.Where(e => e.TenantId == tenantId && e.ResponsibleUserId == AbpSession.UserId && e.Activity.Workflow.State == 1).CountAsync();
 

@@ -23,7 +23,7 @@ namespace Peltafen.Compliance.RoModule.Visualization
             var context = await GetComplianceDbContext();
             var tenantId = AbpSession.GetTenantId();
             // Top-level nodes are those whose parent is the default root id.
-            var nodes = await context.RoRiskMaps.Where(e => e.TenantId == tenantId && e.ParendId == RoConsts.DefaultRootEntryId.ToString()).ToArrayAsync();
+            var nodes = await context.RoRiskMaps.Where(e => e.TenantId == tenantId && e.ParentId == RoConsts.DefaultRootEntryId.ToString()).ToArrayAsync();
 
             return ObjectMapper.Map<RoRiskMapDto[]>(nodes);
         }
@@ -48,7 +48,7 @@ namespace Peltafen.Compliance.RoModule.Visualization
                 new ChartData()
                 {
                     Title = "Evaluaciones",
-                    Value = await context.RoRiskMapEvaluations.CountAsync(e => e.RiskMapId == map.Id)
+                    Value = await context.RoRiskMapEvaluations.CountAsync(e => e.NodeId == map.Id)
                 },
                 new ChartData()
                 {
@@ -85,7 +85,7 @@ namespace Peltafen.Compliance.RoModule.Visualization
 
             // When parentId is empty, only children of the map match, assuming no node has an
             // empty parent id.
-            var result = await context.RoRiskMaps.Where(e => e.TenantId == tenantId && e.MapType == RoRiskMapTypes.Activity && (e.ParendId == map.Id || e.ParendId == parentId)).ToListAsync();
+            var result = await context.RoRiskMaps.Where(e => e.TenantId == tenantId && e.MapType == RoRiskMapTypes.Activity && (e.ParentId == map.Id || e.ParentId == parentId)).ToListAsync();
 
             var response = new BubbleItem[result.Count];
 
@@ -93,7 +93,7 @@ namespace Peltafen.Compliance.RoModule.Visualization
             {
                 var item = result[i];
                 // Only the most recent evaluation by creation time is used.
-                var evaluation = await context.RoRiskMapEvaluations.Where(e => e.TenantId == tenantId && e.RiskMapId == item.Id)
+                var evaluation = await context.RoRiskMapEvaluations.Where(e => e.TenantId == tenantId && e.NodeId == item.Id)
                     .OrderByDescending(e => e.CreationTime)
                     .FirstOrDefaultAsync();
 
