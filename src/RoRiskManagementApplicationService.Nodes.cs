@@ -14,6 +14,8 @@ namespace Peltafen.Compliance.RoModule
         private readonly IRepository<RoRelationControlRisk, long> _roRelationControlRiskRepository;
         private readonly IRepository<RoRiskMapNodeTypification, long> _roRiskMapNodeTypificationRepository;
 
+        public RoShared RoShared { get; set; }
+
         /// <summary>
         /// Risk map nodes are edited by tenant users who belong to one of the tenant's organization
         /// units.

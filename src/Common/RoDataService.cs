@@ -15,15 +15,22 @@ namespace Peltafen.Compliance.Ro
         CategoriaControl
     }
 
-    public static class RoDataService
+    public class RoDataService : ITransientDependency
     {
+        private readonly IDbContextProvider<ComplianceDbContext> _dbContextProvider;
+
+        public RoDataService(IDbContextProvider<ComplianceDbContext> dbContextProvider)
+        {
+            _dbContextProvider = dbContextProvider;
+        }
+
         /// <summary>
         /// The tenant's descriptive value of each table (its values joined by commas when it has
         /// several); a table without values maps to null.
         /// </summary>
-        public static async Task<Dictionary<TableIndices, string>> GetMappedDescriptivesAsync(int tenantId, params TableIndices[] tables)
+        public async Task<Dictionary<TableIndices, string>> GetMappedDescriptivesAsync(int tenantId, params TableIndices[] tables)
         {
-            var cntx = await IocManager.Instance.Resolve<IDbContextProvider<ComplianceDbContext>>().GetDbContextAsync();
+            var cntx = await _dbContextProvider.GetDbContextAsync();
             var rows = await cntx.RoParameters.AsNoTracking()
                 .Where(p => p.TenantId == tenantId && p.Table != null && tables.Contains(p.Table.Value))
                 .OrderBy(p => p.Id)

@@ -23,12 +23,19 @@ namespace Peltafen.Compliance.RoModule
         }
     }
 
-    public static class RoShared
+    public class RoShared : ITransientDependency
     {
+        private readonly IDbContextProvider<ComplianceDbContext> _dbContextProvider;
+
+        public RoShared(IDbContextProvider<ComplianceDbContext> dbContextProvider)
+        {
+            _dbContextProvider = dbContextProvider;
+        }
+
         /// <summary>
         /// Every node under the parent, level by level (the parent itself left out).
         /// </summary>
-        public static async Task<RoRiskMap[]> GetRiskMapSubtree(ComplianceDbContext cntx, string parentId, bool noTracking = false, string[] loadIncludes = null)
+        public async Task<RoRiskMap[]> GetRiskMapSubtree(ComplianceDbContext cntx, string parentId, bool noTracking = false, string[] loadIncludes = null)
         {
             var result = new List<RoRiskMap>();
             var parentIds = new List<string> { parentId };
@@ -50,14 +57,14 @@ namespace Peltafen.Compliance.RoModule
         /// <summary>
         /// Whether the node is a live category node, the kind that holds tasks.
         /// </summary>
-        public static Task<bool> InspectRiskCategory(RoRiskMap node)
+        public Task<bool> InspectRiskCategory(RoRiskMap node)
         {
             return Task.FromResult(node != null && !node.IsDeleted && node.NodeType != NodeType.Task);
         }
 
-        public static async Task<bool> InspectRiskCategory(string nodeId)
+        public async Task<bool> InspectRiskCategory(string nodeId)
         {
-            var cntx = await IocManager.Instance.Resolve<IDbContextProvider<ComplianceDbContext>>().GetDbContextAsync();
+            var cntx = await _dbContextProvider.GetDbContextAsync();
             return await InspectRiskCategory(await cntx.RoRiskMaps.AsNoTracking().FirstOrDefaultAsync(n => n.Id == nodeId));
         }
     }

@@ -75,11 +75,18 @@ namespace Peltafen.Compliance.RoModule.Universal
         }
     }
 
-    public static class RoOrganizationResolver
+    public class RoOrganizationResolver : ITransientDependency
     {
-        public static IRoOrganizationService GetAvailableOrganizationService()
+        private readonly IRoOrganizationService _organizationService;
+
+        public RoOrganizationResolver(IRoOrganizationService organizationService)
         {
-            return IocManager.Instance.Resolve<IRoOrganizationService>();
+            _organizationService = organizationService;
+        }
+
+        public IRoOrganizationService GetAvailableOrganizationService()
+        {
+            return _organizationService;
         }
     }
 }

@@ -71,8 +71,8 @@ namespace Peltafen.Compliance.EntityFrameworkCore
             modelBuilder.Entity<RoPlanDeAccion>().HasOne(p => p.Evaluacion).WithMany().HasForeignKey(p => p.RiskMapEvalId);
 
             var riskMap = modelBuilder.Entity<RoRiskMap>();
-            riskMap.HasOne(n => n.Parent).WithMany().HasForeignKey(n => n.ParentId);
             riskMap.HasOne(n => n.DomNode).WithMany().HasForeignKey(n => n.DomNodeId);
+            riskMap.HasOne(n => n.Parent).WithMany().HasForeignKey(n => n.ParentId);
             riskMap.HasMany(n => n.Evaluations).WithOne(e => e.Node).HasForeignKey(e => e.NodeId);
             riskMap.HasOne(n => n.PriorEvaluation).WithMany().HasForeignKey(n => n.PriorEvaluationId);
             riskMap.HasOne(n => n.PostEvaluation).WithMany().HasForeignKey(n => n.PostEvaluationId);
@@ -82,6 +82,10 @@ namespace Peltafen.Compliance.EntityFrameworkCore
             riskMap.HasMany(n => n.ModificationsHistory).WithOne().HasForeignKey(a => a.RelatedObjectId);
             riskMap.HasMany(n => n.RiskMapNodeTypifications).WithOne().HasForeignKey(t => t.RiskMapId);
             riskMap.HasMany(n => n.ProcessControls).WithOne().HasForeignKey(r => r.RiskId);
+
+            // Strings other than keys may be null, whatever their nullable annotation says.
+            foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(t => t.GetDeclaredProperties()).Where(p => p.ClrType == typeof(string) && !p.IsKey()).ToList())
+                property.IsNullable = true;
 
             // String keys get a new Guid string when an entity is added without one.
             foreach (var entityType in modelBuilder.Model.GetEntityTypes().Where(t => t.BaseType == null).ToList())

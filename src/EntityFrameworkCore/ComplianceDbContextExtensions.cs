@@ -1,4 +1,3 @@
-using Abp.Dependency;
 using Abp.Domain.Entities;
 using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
@@ -21,7 +20,7 @@ namespace Peltafen.Compliance.EntityFrameworkCore
         public static TDbContext GetDbContext<TDbContext>(this IActiveUnitOfWork unitOfWork)
             where TDbContext : DbContext
         {
-            return IocManager.Instance.Resolve<IDbContextProvider<TDbContext>>().GetDbContext();
+            return ((EfCoreUnitOfWork)unitOfWork).GetOrCreateDbContext<TDbContext>();
         }
 
         public static async Task AddAndSaveSessionAsync<T>(this DbSet<T> set, T entity) where T : class
@@ -40,21 +39,21 @@ namespace Peltafen.Compliance.EntityFrameworkCore
             where TEntity : class, IEntity<TKey>
         {
             await repository.InsertAsync(entity);
-            await SaveSessionAsync();
+            await SaveSessionAsync(repository);
         }
 
         public static async Task UpdateAndSaveSessionAsync<TEntity, TKey>(this IRepository<TEntity, TKey> repository, TEntity entity)
             where TEntity : class, IEntity<TKey>
         {
             await repository.UpdateAsync(entity);
-            await SaveSessionAsync();
+            await SaveSessionAsync(repository);
         }
 
         public static async Task DeleteAndSaveSessionAsync<TEntity, TKey>(this IRepository<TEntity, TKey> repository, TEntity entity)
             where TEntity : class, IEntity<TKey>
         {
             await repository.DeleteAsync(entity);
-            await SaveSessionAsync();
+            await SaveSessionAsync(repository);
         }
 
         public static Task EnsurePropertyLoadedAsync<TEntity, TKey, TProperty>(this IRepository<TEntity, TKey> repository, TEntity entity, Expression<Func<TEntity, TProperty>> property, Func<DbContext> dbContextFactory)
@@ -87,9 +86,12 @@ namespace Peltafen.Compliance.EntityFrameworkCore
                 await member.LoadAsync();
         }
 
-        private static Task SaveSessionAsync()
+        /// <summary>
+        /// Saves the unit of work's context that the repository works on.
+        /// </summary>
+        private static Task SaveSessionAsync<TEntity, TKey>(IRepository<TEntity, TKey> repository) where TEntity : class, IEntity<TKey>
         {
-            return IocManager.Instance.Resolve<IUnitOfWorkManager>().Current.SaveChangesAsync();
+            return ((IInfrastructure<IServiceProvider>)repository.GetAll()).GetService<ICurrentDbContext>().Context.SaveChangesAsync();
         }
     }
 }

@@ -18,10 +18,23 @@ namespace Peltafen.Compliance.Workflows
         public string Kind { get; set; }
         public string ConsolidatedGroupId { get; set; }
         public WorkflowDefinition ConsolidatedGroup { get; set; }
+    }
 
-        public static async Task<WorkflowDefinition> GetDefinitionForAsync(int tenantId, string kind)
+    public class WorkflowDefinitionStore : ITransientDependency
+    {
+        private readonly IDbContextProvider<ComplianceDbContext> _dbContextProvider;
+
+        public WorkflowDefinitionStore(IDbContextProvider<ComplianceDbContext> dbContextProvider)
         {
-            var cntx = await IocManager.Instance.Resolve<IDbContextProvider<ComplianceDbContext>>().GetDbContextAsync();
+            _dbContextProvider = dbContextProvider;
+        }
+
+        /// <summary>
+        /// The tenant's workflow definition of the kind, or null.
+        /// </summary>
+        public async Task<WorkflowDefinition> GetDefinitionForAsync(int tenantId, string kind)
+        {
+            var cntx = await _dbContextProvider.GetDbContextAsync();
             return await cntx.WorkflowDefinitions.FirstOrDefaultAsync(w => w.TenantId == tenantId && w.Kind == kind);
         }
     }

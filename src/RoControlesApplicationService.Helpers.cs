@@ -1,12 +1,21 @@
 using Microsoft.EntityFrameworkCore;
 using Peltafen.Compliance.EntityFrameworkCore;
+using Peltafen.Compliance.Ro;
 using Peltafen.Compliance.RoModule.Operational;
+using Peltafen.Compliance.RoModule.Universal;
+using Peltafen.Compliance.Workflows;
 using System.Threading.Tasks;
 
 namespace Peltafen.Compliance.RoModule
 {
     public partial class RoControlesApplicationService
     {
+        public RoDataService RoDataService { get; set; }
+
+        public RoOrganizationResolver RoOrganizationResolver { get; set; }
+
+        public WorkflowDefinitionStore WorkflowDefinition { get; set; }
+
         /// <summary>
         /// Draws the next code of the tenant's schema; every call gets a new one, and a draw is kept
         /// even when the request that drew it fails later.
