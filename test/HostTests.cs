@@ -9,8 +9,10 @@ using Xunit;
 namespace Peltafen.Compliance.Tests
 {
     /// <summary>
-    /// The program's own host, started in-process on a database file of its own.
+    /// The program's own host, started in-process on a database file of its own; it runs alone:
+    /// beside it, the RoTestBase tests' services now and then found no current unit of work.
     /// </summary>
+    [CollectionDefinition(nameof(HostTests), DisableParallelization = true), Collection(nameof(HostTests))]
     public class HostTests
     {
         [Fact]
