@@ -11,6 +11,8 @@ namespace Peltafen.Compliance.Tests
     /// <summary>
     /// The program's own host, started in-process on a database file of its own.
     /// </summary>
+    [CollectionDefinition(nameof(HostTests), DisableParallelization = true)]
+    [Collection(nameof(HostTests))]
     public class HostTests
     {
         [Fact]
