@@ -1,9 +1,13 @@
 using System;
 using System.Threading.Tasks;
+using Abp.Application.Services;
+using Abp.Auditing;
 using Abp.Configuration.Startup;
 using Abp.Dependency;
+using Abp.Domain.Repositories;
 using Abp.Modules;
 using Abp.Net.Mail;
+using Abp.Runtime.Validation;
 using Abp.TestBase;
 using Castle.MicroKernel.Registration;
 using Microsoft.Data.Sqlite;
@@ -26,6 +30,15 @@ namespace Peltafen.Compliance.Tests
         {
             Configuration.MultiTenancy.IsEnabled = true;
             Configuration.ReplaceService<IEmailSender, NullEmailSender>(DependencyLifeStyle.Transient);
+
+            // HostTests' AddAbp empties ABP's static conventional selectors for the whole process: put
+            // ABP's defaults back, so unit of work, validation and auditing still intercept the services.
+            Func<Type, bool> appService = t => typeof(IApplicationService).IsAssignableFrom(t);
+            if (Configuration.UnitOfWork.ConventionalUowSelectors.Count == 0)
+                Configuration.UnitOfWork.ConventionalUowSelectors.Add(t => appService(t) || typeof(IRepository).IsAssignableFrom(t));
+            foreach (var selectors in new[] { IocManager.Resolve<IAbpValidationDefaultOptions>().ConventionalValidationSelectors, IocManager.Resolve<IAbpAuditingDefaultOptions>().ConventionalAuditingSelectors })
+                if (selectors.Count == 0)
+                    selectors.Add(appService);
 
             _connection = new SqliteConnection("Data Source=:memory:;Foreign Keys=False");
             _connection.Open();
