@@ -1,3 +1,6 @@
+using Abp.Auditing;
+using Abp.Domain.Uow;
+using Abp.Runtime.Validation;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -9,14 +12,26 @@ using Xunit;
 namespace Peltafen.Compliance.Tests
 {
     /// <summary>
+    /// Runs alone: starting the host clears ABP's static conventional interceptor selectors
+    /// (AddAbpWithoutCreatingServiceProvider), so a test module booted meanwhile or after, unless
+    /// they are put back, gets no unit of work, validation or auditing interceptors.
+    /// </summary>
+    [CollectionDefinition(nameof(HostTests), DisableParallelization = true)]
+    public class HostTestsCollection
+    {
+    }
+
+    /// <summary>
     /// The program's own host, started in-process on a database file of its own.
     /// </summary>
+    [Collection(nameof(HostTests))]
     public class HostTests
     {
         [Fact]
         public async Task Job_answers_a_signed_in_caller_and_refuses_an_anonymous_one()
         {
             var database = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".db");
+            var selectors = (UnitOfWorkDefaultOptions.ConventionalUowSelectorList, AbpAuditingDefaultOptions.ConventionalAuditingSelectorList, AbpValidationDefaultOptions.ConventionalValidationSelectorList);
             using (var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:Default", $"Data Source={database};Pooling=False")))
             {
                 var client = factory.CreateClient();
@@ -40,6 +55,7 @@ namespace Peltafen.Compliance.Tests
                 Assert.Contains("\"totalCount\":1", body);
                 Assert.Contains("\"name\":\"Backups\"", body);
             }
+            (UnitOfWorkDefaultOptions.ConventionalUowSelectorList, AbpAuditingDefaultOptions.ConventionalAuditingSelectorList, AbpValidationDefaultOptions.ConventionalValidationSelectorList) = selectors;
             File.Delete(database);
         }
 
