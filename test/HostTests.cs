@@ -9,8 +9,18 @@ using Xunit;
 namespace Peltafen.Compliance.Tests
 {
     /// <summary>
+    /// Starting the host empties ABP's static conventional interceptor selectors (AddAbp's
+    /// removeConventionalInterceptors), so it runs alone, after the tests that boot their own module graph.
+    /// </summary>
+    [CollectionDefinition(nameof(HostTests), DisableParallelization = true)]
+    public class HostCollection
+    {
+    }
+
+    /// <summary>
     /// The program's own host, started in-process on a database file of its own.
     /// </summary>
+    [Collection(nameof(HostTests))]
     public class HostTests
     {
         [Fact]
