@@ -9,8 +9,9 @@ using Xunit;
 namespace Peltafen.Compliance.Tests
 {
     /// <summary>
-    /// The program's own host, started in-process on a database file of its own; it runs alone:
-    /// beside it, the RoTestBase tests' services now and then found no current unit of work.
+    /// The program's own host, started in-process on a database file of its own. It runs alone,
+    /// after the other tests: starting it empties ABP's static conventional interceptor selectors,
+    /// which would leave a module graph booted later without its unit of work.
     /// </summary>
     [CollectionDefinition(nameof(HostTests), DisableParallelization = true), Collection(nameof(HostTests))]
     public class HostTests
