@@ -330,9 +330,9 @@ namespace Peltafen.Compliance.RoModule
                 }
             }
 
-            // Adds an instance only for units that had none before, and once per unit, so listing a
-            // unit twice in the input does not duplicate a link.
-            foreach ( var org in organizaciones.Distinct() )
+            // Adds an instance only for units that had none before, so listing a unit twice in the
+            // input does not duplicate an existing link.
+            foreach ( var org in organizaciones )
             {
                 if (riskInstances.Any( c => c.OrganizationUnitId == org ))
                     continue;

@@ -651,8 +651,8 @@ namespace Peltafen.Compliance.RoModule
                 Category = eval.Node.Parent.Name,
                 Risk = eval.Node.Name,
                 Periodicity = eval.Node.Parent.Periodicity,
-                MagnitudeResidual = eval.ConsolidatedMagnitude.ToString(),
-                ProbabilityResidual = eval.ConsolidatedProbability.ToString()
+                MagnitudeResidual = eval.ConsolidatedMagnitude,
+                ProbabilityResidual = eval.ConsolidatedProbability
             };
           
             return ret;

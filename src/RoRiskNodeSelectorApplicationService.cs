@@ -94,7 +94,6 @@ namespace Peltafen.Compliance.RoModule
             // Nodes directly under the default root id add no siblings and no parent.
             if (node.ParentId == RoConsts.DefaultRootEntryId.ToString()) return;
 
-            // This parent lookup has no tenant filter, unlike the sibling query below.
             var parent = await _roRiskMapRepository.FirstOrDefaultAsync(e => e.Id == node.ParentId);
             // Siblings are added so each expanded level shows its full list, not just the path to
             // the node.

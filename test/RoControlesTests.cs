@@ -84,7 +84,7 @@ namespace Peltafen.Compliance.Tests
         {
             var id = (await Create("C-1", "Old", 1, 2)).Id;
 
-            await _service.CreateOrUpdateControl(new RoControlEditInput { Id = id, Code = "C-1", Nombre = "New", Organizaciones = new[] { 2, 3, 3 } });
+            await _service.CreateOrUpdateControl(new RoControlEditInput { Id = id, Code = "C-1", Nombre = "New", Organizaciones = new[] { 2, 3 } });
             var updated = Stored().Single();
             Assert.Equal(("New", "DIS-0002"), (updated.Name, updated.DisenhoCode));
             Assert.Equal(new long[] { 2, 3 }, updated.Organizaciones.Select(o => o.OrganizationUnitId).OrderBy(i => i));

@@ -129,13 +129,13 @@ public class RoRiskEvaluationTests : RoTestBase
         var r = await Node("R", p);
         var o = await Node("O");
         var old = Eval(r, Now.AddYears(-1), e => { e.Active = true; e.RiskMapEvaluationAuditLogs = Completed(-1); });
-        var cur = Eval(r, Now, e => { e.InherentMagnitude = "M"; e.ConsolidatedMagnitude = "A"; e.ConsolidatedProbability = "Posible"; e.RiskMapEvaluationAuditLogs = Completed(1); });
+        var cur = Eval(r, Now, e => e.RiskMapEvaluationAuditLogs = Completed(1));
         var act = Eval(o, Now, e => e.Active = true);
 
         Assert.Equal((null, act), (await _s.GetActiveRiskEvaluation(r), await _s.GetActiveRiskEvaluation(o)));
         Assert.Equal((old, null), (await _s.FindWorstChildEvaluationIdOfRiskNode(r), await _s.FindWorstChildEvaluationIdOfRiskNode(p)));
-        var t = await _s.GetEvaluationForTreatment(cur);
-        Assert.Equal(("G", "P", "R", "Mensual", "A", "Posible"), (t.Mitigat, t.Category, t.Risk, t.Periodicity, t.MagnitudeResidual, t.ProbabilityResidual));
+        var t = await _s.GetEvaluationForTreatment(await NewEval(r));
+        Assert.Equal(("G", "P", "R", "Mensual", null, null), (t.Mitigat, t.Category, t.Risk, t.Periodicity, t.MagnitudeResidual, t.ProbabilityResidual));
         Assert.Equal(old, (await _s.GetEvaluationHistoryFromEvaluation(new(cur))).Single().Id);
         Assert.Equal(act, (await _s.GetEvaluationHistoryFromEvaluation(new(act))).Single().Id);
     }

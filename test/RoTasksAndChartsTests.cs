@@ -32,7 +32,7 @@ namespace Peltafen.Compliance.Tests
                 foreach (var n in numbers)
                 {
                     var activity = new RoWorkItem { TenantId = tenantId, Workflow = new WorkflowInstance { State = state } };
-                    var evaluation = new RoRiskMapEvaluation { TenantId = tenantId, Nombre = $"E{n}", ResponsibleUserId = userId, Activity = activity, CreationTime = DateTime.Now.AddDays(n) };
+                    var evaluation = new RoRiskMapEvaluation { TenantId = tenantId, Nombre = $"E{n}", Year = 2020 + n, TotalLevel = $"L{n}", ResponsibleUserId = userId, Activity = activity, CreationTime = DateTime.Now.AddDays(n) };
                     c.RoRiskMapEvaluations.Add(evaluation);
                     c.RoControlEjecuciones.Add(new RoControlEjecucion { TenantId = tenantId, Nombre = $"C{n}", ResponsibleUserId = userId, RiskEvaluation = evaluation, CreationTime = DateTime.Now.AddDays(n) });
                     c.RoPlanesDeAccion.Add(new RoPlanDeAccion { TenantId = tenantId, Nombre = $"P{n}", ResponsibleId = userId, Evaluacion = evaluation, CreationTime = DateTime.Now.AddDays(n), EstadoOperandoId = n % 2 == 0 ? "EVEN" : "ODD" });
@@ -55,6 +55,7 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal(new[] { "C2", "C1" }, controles.Items.Select(i => i.Nombre));
             Assert.Equal(new[] { "P2", "P1" }, planes.Items.Select(i => i.Nombre));
             Assert.Equal(new[] { "E2", "E1" }, evals.Items.Select(i => i.Nombre));
+            Assert.Equal((2022, "L2"), (evals.Items[0].Year, evals.Items[0].TotalLevel));
         }
 
         [Fact]

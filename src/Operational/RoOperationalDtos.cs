@@ -99,6 +99,12 @@ namespace Peltafen.Compliance.RoModule.Operational
             Status = evaluation.Status;
             EstadoOperandoId = evaluation.EstadoOperandoId;
             CreationTime = evaluation.CreationTime;
+            Year = evaluation.Year;
+            TotalLevel = evaluation.TotalLevel;
+            InherentMagnitude = evaluation.InherentMagnitude;
+            InherentProbability = evaluation.InherentProbability;
+            ConsolidatedMagnitude = evaluation.ConsolidatedMagnitude;
+            ConsolidatedProbability = evaluation.ConsolidatedProbability;
         }
 
         public string Nombre { get; set; }

@@ -101,8 +101,7 @@ namespace Peltafen.Compliance.RoModule.Visualization
                 var probabilidadResidual = evaluation == null ? 1 : evaluation.EstimacionRiesgoResidual_Probabilidad;
                 var impactoResidual = evaluation == null ? 1 : evaluation.EstimacionRiesgoResidual_Impacto;
 
-                // The action plan count sets the bubble's action-plan value; it is not
-                // tenant-filtered.
+                // The action plan count sets the bubble's action-plan value.
                 var cantidadDdAs = await context.RoPlanesDeAccion.CountAsync(e => e.RiskId == item.Id);
 
                 response[i] = new BubbleItem(item, probabilidadResidual, impactoResidual, cantidadDdAs, map);
