@@ -7,7 +7,6 @@ using Peltafen.Compliance.Authorization.Users;
 using Peltafen.Compliance.EntityFrameworkCore;
 using Peltafen.Compliance.OrganizationUnitEx;
 using Peltafen.Compliance.RoModule.Operational;
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -62,7 +61,7 @@ namespace Peltafen.Compliance.RoModule
             var clob = item.RoClobDataId == null ? null : await cntx.RoClobData.FindAsync(item.RoClobDataId);
             if (clob == null)
             {
-                clob = new RoClobData { Id = Guid.NewGuid().ToString(), TenantId = tenantId };
+                clob = new RoClobData { TenantId = tenantId };
                 cntx.RoClobData.Add(clob);
                 item.RoClobDataId = clob.Id;
             }

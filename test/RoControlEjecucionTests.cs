@@ -19,22 +19,22 @@ namespace Peltafen.Compliance.Tests
 {
     public class RoControlEjecucionTests : RoTestBase
     {
-        private IRoControlesApplicationService _s => Resolve<IRoControlesApplicationService>();
+        private IRoControlesApplicationService Service => Resolve<IRoControlesApplicationService>();
 
         private async Task<string> Control()
         {
-            await _s.CreateOrUpdateControl(new RoControlEditInput { Code = "C-1", Nombre = "Backups", Frecuencia = "Monthly", Organizaciones = new[] { 1 } });
+            await Service.CreateOrUpdateControl(new RoControlEditInput { Code = "C-1", Nombre = "Backups", Frecuencia = "Monthly", Organizaciones = new[] { 1 } });
             return UsingDbContext(c => c.RoControls.Single().Id);
         }
 
         private async Task<string> Ejec(string controlId) => (await Create(controlId)).WorkItemId;
 
         private Task<RoWorkItemCreationResult> Create(string controlId) =>
-            _s.CreateEjecucion(new RoCreateControlEjecucionEditInput { ControlId = controlId, FechaProgramada = new DateTime(2025, 3, 1) });
+            Service.CreateEjecucion(new RoCreateControlEjecucionEditInput { ControlId = controlId, FechaProgramada = new DateTime(2025, 3, 1) });
 
-        private const string S2 = Constants.RO_CTRL_EJEC_STEP2;
+        private const string Step2 = Constants.RO_CTRL_EJEC_STEP2;
 
-        private static RoControlEjecucionEditInput In(string id, string state, string text) => new RoControlEjecucionEditInput { OperandId = id, EstadoOperandoId = state, Evaluation = text };
+        private static RoControlEjecucionEditInput EditInput(string id, string state, string text) => new RoControlEjecucionEditInput { OperandId = id, EstadoOperandoId = state, Evaluation = text };
 
         private RoControlEjecucion Read(string id) => UsingDbContext(c => c.RoControlEjecuciones.Single(e => e.Id == id));
 
@@ -44,7 +44,7 @@ namespace Peltafen.Compliance.Tests
         public async Task Dialog_data_names_the_control_and_its_first_unit()
         {
             var id = await Control();
-            var d = await _s.GetCreateEjecucionDialogData(id);
+            var d = await Service.GetCreateEjecucionDialogData(id);
             Assert.Equal((id, "C-1", "Backups", "Default"), (d.ControlId, d.CodigoControl, d.NombreControl, d.AreaResponsable));
         }
 
@@ -97,14 +97,14 @@ namespace Peltafen.Compliance.Tests
         {
             var id = await Ejec(await Control());
 
-            await _s.SaveControlEjecucion(In(id, S2, "draft"));
-            var e = Read(id);
-            Assert.Equal((S2, null, "draft"), (e.EstadoOperandoId, e.Status, Clob(id)));
+            await Service.SaveControlEjecucion(EditInput(id, Step2, "draft"));
+            var d = await Service.GetControlEjecucionForTreatment(id);
+            Assert.Equal((id, Step2, null, "draft"), (d.Id, d.EstadoOperandoId, Read(id).Status, d.Evaluation));
 
-            await _s.RegisterControlEjecucion(In(id, "RO.CON.OPD.EXE.STP4.APR", "final"));
+            await Service.RegisterControlEjecucion(EditInput(id, "RO.CON.OPD.EXE.STP4.APR", "final"));
             var first = Read(id);
-            await _s.RegisterControlEjecucion(In(id, "RO.CON.OPD.EXE.STP4.APR", "again"));
-            e = Read(id);
+            await Service.RegisterControlEjecucion(EditInput(id, "RO.CON.OPD.EXE.STP4.APR", "again"));
+            var e = Read(id);
             Assert.Equal(("Completed", "again"), (e.Status, Clob(id)));
             Assert.Equal(first.CierreEjecFecha, e.CierreEjecFecha);
             Assert.Equal(e.CierreEjecFecha, e.FechaEjecucion);
@@ -116,28 +116,17 @@ namespace Peltafen.Compliance.Tests
         public async Task Active_execution_is_one_in_an_active_state()
         {
             var cid = await Control();
-            Assert.Null(await _s.GetActiveControlEjecucion(cid));
+            Assert.Null(await Service.GetActiveControlEjecucion(cid));
             var id = await Ejec(cid);
-            Assert.Equal(id, await _s.GetActiveControlEjecucion(cid));
-            await _s.RegisterControlEjecucion(In(id, "RO.CON.OPD.EXE.FIN", "x"));
-            Assert.Null(await _s.GetActiveControlEjecucion(cid));
-            await Assert.ThrowsAsync<InvalidOperationException>(() => _s.GetActiveControlEjecucion("none"));
-        }
-
-        [Fact]
-        public async Task Treatment_shows_the_saved_text()
-        {
-            var id = await Ejec(await Control());
-            await _s.SaveControlEjecucion(In(id, S2, "draft"));
-
-            var d = await _s.GetControlEjecucionForTreatment(id);
-
-            Assert.Equal((id, S2, "draft"), (d.Id, d.EstadoOperandoId, d.Evaluation));
+            Assert.Equal(id, await Service.GetActiveControlEjecucion(cid));
+            await Service.RegisterControlEjecucion(EditInput(id, "RO.CON.OPD.EXE.FIN", "x"));
+            Assert.Null(await Service.GetActiveControlEjecucion(cid));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Service.GetActiveControlEjecucion("none"));
         }
 
         private static object Name(RoControlEjecucionHistDto h) => h.SelectedOUs.Select(o => o.GetType().GetProperty("Name").GetValue(o)).Single();
 
-        private static RoControlEjecucion E(string id, string prev = null, string wf = null, int day = 1, bool rec = false, string status = null, bool reg = true)
+        private static RoControlEjecucion Execution(string id, string prev = null, string wf = null, int day = 1, bool rec = false, string status = null, bool reg = true)
         {
             var e = reg ? new RoEjecucionRegistrada() : new RoControlEjecucion();
             (e.Id, e.TenantId, e.PreviousControlEjecucionId, e.WorkflowId, e.CreationTime, e.CanRecover, e.Status) = (id, 1, prev, wf, new DateTime(2025, 1, day), rec, status);
@@ -147,9 +136,9 @@ namespace Peltafen.Compliance.Tests
         [Fact]
         public async Task History_from_execution_lists_predecessors_nearest_first()
         {
-            UsingDbContext(c => c.RoControlEjecuciones.AddRange(E("a"), E("b", "a"), E("c", "b")));
+            UsingDbContext(c => c.RoControlEjecuciones.AddRange(Execution("a"), Execution("b", "a"), Execution("c", "b")));
 
-            var h = await _s.GetEjecucionHistoryFromEjecucion("c");
+            var h = await Service.GetEjecucionHistoryFromEjecucion("c");
 
             Assert.Equal(new[] { "b", "a" }, h.Select(x => x.Id));
         }
@@ -158,7 +147,7 @@ namespace Peltafen.Compliance.Tests
         public async Task History_for_control_lists_registered_executions_of_the_active_workflow()
         {
             var cid = await Control();
-            var none = await _s.GetEjecucionHistoryForControl(cid);
+            var none = await Service.GetEjecucionHistoryForControl(cid);
             Assert.Null(none.History);
             Assert.Equal("Default", Name(none));
 
@@ -166,13 +155,13 @@ namespace Peltafen.Compliance.Tests
             {
                 c.OrganizationUnits.Add(new OrganizationUnit { Id = 2, TenantId = 1, Code = "00002", DisplayName = "Area" });
                 c.WorkflowInstances.AddRange(new WorkflowInstance { Id = "w1", InstanceId = "I" }, new WorkflowInstance { Id = "w2", InstanceId = "I" }, new WorkflowInstance { Id = "w3", InstanceId = "J" });
-                c.RoControlEjecuciones.AddRange(E("act", wf: "w2", day: 9, reg: false), E("r1", wf: "w1", day: 1, rec: true), E("r2", wf: "w1", day: 2, rec: true),
-                    E("r3", wf: "w2", day: 3, rec: true, status: RoConsts.WORKFLOW_STATUS_PAUSADO), E("r4", wf: "w2", day: 4), E("other", wf: "w3", day: 5, rec: true));
+                c.RoControlEjecuciones.AddRange(Execution("act", wf: "w2", day: 9, reg: false), Execution("r1", wf: "w1", day: 1, rec: true), Execution("r2", wf: "w1", day: 2, rec: true),
+                    Execution("r3", wf: "w2", day: 3, rec: true, status: RoConsts.WORKFLOW_STATUS_PAUSADO), Execution("r4", wf: "w2", day: 4), Execution("other", wf: "w3", day: 5, rec: true));
                 c.RoControlInst.Add(new RoControlInst { RoControlEjecucionId = "act", OrganizationUnitId = 2 });
                 c.RoControls.Single().EjecucionActivaId = "act";
             });
 
-            var h = await _s.GetEjecucionHistoryForControl(cid);
+            var h = await Service.GetEjecucionHistoryForControl(cid);
 
             Assert.Equal(new[] { "r4", "r3", "r2", "r1" }, h.History.Select(x => x.Id));
             Assert.Equal(new[] { false, false, true, false }, h.History.Select(x => x.RecoverDisplayButton));

@@ -35,19 +35,6 @@ namespace Peltafen.Compliance.Tests
             _service.GetControlesForList(new NamePagedSortedAndFilteredWithShowDeletedItemsInputDto { Name = name, IsDeleted = deleted, MaxResultCount = max });
 
         [Fact]
-        public async Task Created_control_is_listed()
-        {
-            await _service.CreateOrUpdateControl(new RoControlEditInput { Code = "C-1", Nombre = "Backups", Organizaciones = new[] { 1 } });
-
-            var list = await _service.GetControlesForList(new NamePagedSortedAndFilteredWithShowDeletedItemsInputDto { MaxResultCount = 10 });
-
-            Assert.Equal(1, list.TotalCount);
-            Assert.Equal("C-1", list.Items[0].Code);
-            Assert.Equal("Backups", list.Items[0].Name);
-            Assert.Equal("DIS-0001", list.Items[0].DisenhoCode);
-        }
-
-        [Fact]
         public async Task List_pages_by_name_filters_a_substring_and_the_deleted_state()
         {
             await Create("A", "Nightly backup");

@@ -16,9 +16,9 @@ namespace Peltafen.Compliance.Tests
 {
     public class RoPlanDeAccionTests : RoTestBase
     {
-        IRoPlanDeAccionApplicationService _plans => Resolve<IRoPlanDeAccionApplicationService>();
+        private IRoPlanDeAccionApplicationService _plans => Resolve<IRoPlanDeAccionApplicationService>();
 
-        RoPlanDeAccion Plan(RoEventType type, Action<RoPlanDeAccion> set = null)
+        private RoPlanDeAccion Plan(RoEventType type, Action<RoPlanDeAccion> set = null)
         {
             var plan = new RoPlanDeAccion { TenantId = 1, RoEventType = type, RoRiskEventState = "Nuevo" };
             set?.Invoke(plan);

@@ -19,28 +19,28 @@ namespace Peltafen.Compliance.Tests
     {
         private IRoRiskManagementApplicationService Rm => Resolve<IRoRiskManagementApplicationService>();
 
-        private static RoRiskMap N(string id, string parent, NodeType type = NodeType.Category, bool deleted = false, int tenant = 1) =>
+        private static RoRiskMap Node(string id, string parent, NodeType type = NodeType.Category, bool deleted = false, int tenant = 1) =>
             new RoRiskMap { Id = id, ParentId = parent, Name = id, NodeType = type, IsAssessable = true, IsDeleted = deleted, TenantId = tenant };
 
-        private static RoRiskMapEvaluation E(string node, string level) => new RoRiskMapEvaluation { NodeId = node, TotalLevel = level, Year = 2024, TenantId = 1 };
+        private static RoRiskMapEvaluation Evaluation(string node, string level) => new RoRiskMapEvaluation { NodeId = node, TotalLevel = level, Year = 2024, TenantId = 1 };
 
-        private static RoRiskMapNodeTypification Ty(TypificationType type, long id = 0, long? parameter = null, long? parent = null) =>
+        private static RoRiskMapNodeTypification Typification(TypificationType type, long id = 0, long? parameter = null, long? parent = null) =>
             new RoRiskMapNodeTypification { Id = id, TypificationType = type, ParameterId = parameter, ParentId = parent };
 
-        private static RoControl C(string id) => new RoControl { Id = id, TenantId = 1 };
+        private static RoControl Control(string id) => new RoControl { Id = id, TenantId = 1 };
 
-        private static RoRelationControlRisk R(string risk, string control) => new RoRelationControlRisk { RiskId = risk, ProcessControlId = control };
+        private static RoRelationControlRisk ControlRisk(string risk, string control) => new RoRelationControlRisk { RiskId = risk, ProcessControlId = control };
 
-        private static string J(IEnumerable<dynamic> s, bool sort = false) => string.Join(",", s.Select(i => (string)i.Id).OrderBy(i => sort ? i : ""));
+        private static string JoinedIds(IEnumerable<dynamic> s, bool sort = false) => string.Join(",", s.Select(i => (string)i.Id).OrderBy(i => sort ? i : ""));
 
-        private static EntityDto<string> I(string id) => new EntityDto<string>(id);
+        private static EntityDto<string> EntityId(string id) => new EntityDto<string>(id);
 
         // 0 -> a -> t1, t2, t3 (deleted); 0 -> b -> b1
         private void SeedTree() => UsingDbContext(c =>
         {
-            c.RoRiskMaps.AddRange(N("0", null), N("a", "0"), N("t1", "a", NodeType.Task), N("t2", "a", NodeType.Task), N("t3", "a", NodeType.Task, true), N("b", "0"), N("b1", "b"));
-            c.RoRiskMapEvaluations.AddRange(E("t1", "H"), E("t2", "L"), E("t3", "H"), E("a", "H"));
-            c.RoRelationControlRisks.Add(R("t1", "c1"));
+            c.RoRiskMaps.AddRange(Node("0", null), Node("a", "0"), Node("t1", "a", NodeType.Task), Node("t2", "a", NodeType.Task), Node("t3", "a", NodeType.Task, true), Node("b", "0"), Node("b1", "b"));
+            c.RoRiskMapEvaluations.AddRange(Evaluation("t1", "H"), Evaluation("t2", "L"), Evaluation("t3", "H"), Evaluation("a", "H"));
+            c.RoRelationControlRisks.Add(ControlRisk("t1", "c1"));
         });
 
         [Fact]
@@ -48,9 +48,9 @@ namespace Peltafen.Compliance.Tests
         {
             UsingDbContext(c =>
             {
-                c.RoRiskMapNodeTypifications.AddRange(Ty(Process, 1, parent: 7), Ty(Process, 2), Ty(Model, 3, parent: 8));
-                c.RoRiskMaps.Add(N("n", "0")).Entity.ProcessPath = "0/n";
-                c.RoRelationControlRisks.Add(R("n", "c1"));
+                c.RoRiskMapNodeTypifications.AddRange(Typification(Process, 1, parent: 7), Typification(Process, 2), Typification(Model, 3, parent: 8));
+                c.RoRiskMaps.Add(Node("n", "0")).Entity.ProcessPath = "0/n";
+                c.RoRelationControlRisks.Add(ControlRisk("n", "c1"));
             });
 
             var created = await Rm.CreateOrUpdateRiskMapNode(new RoRiskMapEditInput { Name = "R", IsFrozen = true, IsAssessable = true, TypificationType = Process });
@@ -80,20 +80,20 @@ namespace Peltafen.Compliance.Tests
 
             Assert.Equal(AppLocales.User.MigrationUser, map.Creator);
             Assert.True((DateTime.Now - map.ReleaseDate.Value).TotalMinutes < 1);
-            await Rm.DeleteRiskMapNode(I(map.Id));
+            await Rm.DeleteRiskMapNode(EntityId(map.Id));
             Assert.True(Deleted());
-            await Rm.RecoverRiskMapNode(I(map.Id));
+            await Rm.RecoverRiskMapNode(EntityId(map.Id));
             Assert.False(Deleted());
         }
 
         [Fact]
         public async Task Caller_in_no_unit_may_not_edit()
         {
-            UsingDbContext(c => c.RoRiskMaps.Add(N("n", "0")));
+            UsingDbContext(c => c.RoRiskMaps.Add(Node("n", "0")));
             AbpSession.UserId = 2;
 
             Assert.Null(await Rm.CreateOrUpdateRiskMapNode(new RoRiskMapEditInput { Id = "n", Name = "X" }));
-            await Rm.DeleteRiskMapNode(I("n"));
+            await Rm.DeleteRiskMapNode(EntityId("n"));
             var node = UsingDbContext(c => c.RoRiskMaps.Single());
             Assert.Equal(("n", false), (node.Name, node.IsDeleted));
         }
@@ -103,16 +103,16 @@ namespace Peltafen.Compliance.Tests
         {
             UsingDbContext(c =>
             {
-                var node = c.RoRiskMaps.Add(N("n", "0")).Entity;
+                var node = c.RoRiskMaps.Add(Node("n", "0")).Entity;
                 node.TaxonomyAvatars = new[] { new RoRiskTaxonomyAvatar() };
-                node.RiskMapNodeTypifications = new[] { Ty(Model, parameter: 10), Ty(ControlApply, parameter: 11), Ty(ControlApply, parameter: 12) };
+                node.RiskMapNodeTypifications = new[] { Typification(Model, parameter: 10), Typification(ControlApply, parameter: 11), Typification(ControlApply, parameter: 12) };
                 foreach (var id in new[] { 10, 11, 12, 20 })
                     c.RoParameters.Add(new RoParameter { Id = id, TenantId = 1, ValueType = id == 20 ? ValueType.Division : ValueType.Typification });
-                c.RoControls.Add(C("c1"));
+                c.RoControls.Add(Control("c1"));
                 c.WorkflowDefinitions.Add(new WorkflowDefinition { Id = "w", TenantId = 1 });
             });
 
-            var read = await Rm.GetRiskMapNode(I("n"));
+            var read = await Rm.GetRiskMapNode(EntityId("n"));
             var edit = await Rm.GetRiskMapNodeEditData(new RoRiskMapNodeEditInput { WithId = true, Id = "n" });
             var empty = await Rm.GetRiskMapNodeEditData(new RoRiskMapNodeEditInput());
 
@@ -128,11 +128,11 @@ namespace Peltafen.Compliance.Tests
         {
             SeedTree();
 
-            Assert.Equal("0,a,t1", J(await Rm.GetRiskMapPathForNode(I("t1"))));
+            Assert.Equal("0,a,t1", JoinedIds(await Rm.GetRiskMapPathForNode(EntityId("t1"))));
             var branch = await Rm.GetBranch("0");
-            Assert.Equal("a,b,b1,t1,t2,t3", J(branch, true));
+            Assert.Equal("a,b,b1,t1,t2,t3", JoinedIds(branch, true));
             Assert.Equal("c1", branch.Single(n => n.Id == "t1").RelationControlRisk.Single().ProcessControlId);
-            Assert.Equal("0,a,t1,t2,t3,b,b1", J(await Rm.GetTreeForNode("0")));
+            Assert.Equal("0,a,t1,t2,t3,b,b1", JoinedIds(await Rm.GetTreeForNode("0")));
         }
 
         [Fact]
@@ -140,7 +140,7 @@ namespace Peltafen.Compliance.Tests
         {
             SeedTree();
             async Task<string> T(Func<RoGetTreeInput, Task<RoRiskMapDto[]>> job, string id, bool parents = false, bool deleted = false) =>
-                J(await job(new RoGetTreeInput { Id = id, TotalLevel = "H", Year = 2024, IncludeParents = parents, IncludeDeleted = deleted }));
+                JoinedIds(await job(new RoGetTreeInput { Id = id, TotalLevel = "H", Year = 2024, IncludeParents = parents, IncludeDeleted = deleted }));
 
             Assert.Equal("t1,t2", await T(Rm.GetTreeChildren, "a"));
             Assert.Equal("t1,t2,t3", await T(Rm.GetTreeChildren, "a", deleted: true));
@@ -157,15 +157,15 @@ namespace Peltafen.Compliance.Tests
             var moment = new DateTime(2024, 5, 1);
             UsingDbContext(c =>
             {
-                c.RoControls.AddRange(C("c1"), C("c2"), C("c3"));
-                c.RoRelationControlRisks.AddRange(R("r", "c1"), R("r", "c2"));
+                c.RoControls.AddRange(Control("c1"), Control("c2"), Control("c3"));
+                c.RoRelationControlRisks.AddRange(ControlRisk("r", "c1"), ControlRisk("r", "c2"));
                 c.RoControlEjecuciones.AddRange(new RoControlEjecucion { Id = "e1", ControlId = "c1", RiskId = "r", Result = "OK", Moment = moment, TenantId = 1 },
                     new RoControlEjecucion { Id = "e2", ControlId = "c2", RiskId = "other", TenantId = 1 });
             });
 
             var controls = (await Rm.GetControlesAsociadosAlRiesgo("r")).OrderBy(c => c.Id).ToArray();
 
-            Assert.Equal("c1,c2", J(controls));
+            Assert.Equal("c1,c2", JoinedIds(controls));
             Assert.Equal(("e1", "OK", (DateTime?)moment), (controls[0].ControlExecutionId, controls[0].ControlExecutionCurrentResult, controls[0].ControlExecutionCurrentDate));
             Assert.Null(controls[1].ControlExecutionId);
         }
@@ -173,13 +173,13 @@ namespace Peltafen.Compliance.Tests
         [Fact]
         public async Task Selector_gives_roots_children_and_node_trees()
         {
-            UsingDbContext(c => c.RoRiskMaps.AddRange(N("0", null), N("a", "0"), N("a1", "a"), N("a2", "a"), N("a11", "a1"), N("x", "a", tenant: 2)));
+            UsingDbContext(c => c.RoRiskMaps.AddRange(Node("0", null), Node("a", "0"), Node("a1", "a"), Node("a2", "a"), Node("a11", "a1"), Node("x", "a", tenant: 2)));
             var selector = Resolve<IRoRiskNodeSelectorApplicationSevice>();
 
-            Assert.Equal("0", J(await selector.GetRootNodes()));
-            Assert.Equal("a1,a2", J(await selector.GetChildren("a")));
+            Assert.Equal("0", JoinedIds(await selector.GetRootNodes()));
+            Assert.Equal("a1,a2", JoinedIds(await selector.GetChildren("a")));
             var tree = await selector.GetTreeForNodes(new RoGetRiskTreeInput { NodeIds = new[] { "a11", "a1", "x", "zz" } });
-            Assert.Equal("a,a1,a11,a2", J(tree, true));
+            Assert.Equal("a,a1,a11,a2", JoinedIds(tree, true));
         }
     }
 }

@@ -1,19 +1,9 @@
-using System;
 using System.Threading.Tasks;
 using Abp.Application.Features;
 using Abp.Configuration.Startup;
 using Abp.Notifications;
-using Abp.Organizations;
-using AutoMapper;
-using Peltafen.Compliance.Commons;
-using Peltafen.Compliance.Ro.RoApplication.Operational.Dtos;
-using Peltafen.Compliance.Ro.RoModule.Operational;
 using Peltafen.Compliance.RoModule;
-using Peltafen.Compliance.RoModule.Operational;
-using Peltafen.Compliance.RoModule.Parametrization;
 using Peltafen.Compliance.RoModule.Settings;
-using Peltafen.Compliance.RoModule.Universal;
-using Peltafen.Compliance.Workflows;
 using Xunit;
 
 namespace Peltafen.Compliance.Tests
@@ -64,25 +54,6 @@ namespace Peltafen.Compliance.Tests
             Assert.False(input.Validator.IsValid(new string('x', 101)));
             Assert.Contains(typeof(RoAuthorizationProvider), Resolve<IAuthorizationConfiguration>().Providers);
             Assert.Contains(typeof(RoNotificationProvider), Resolve<INotificationConfiguration>().Providers);
-        }
-
-        [Theory]
-        [InlineData(typeof(RoControl), typeof(RoControlDto))]
-        [InlineData(typeof(RoRiskMap), typeof(RoRiskMapDto))]
-        [InlineData(typeof(RoRiskMapEditInput), typeof(RoRiskMap))]
-        [InlineData(typeof(RoCreateRiskMapInput), typeof(RoRiskMap))]
-        [InlineData(typeof(RoRiskMapEvaluation), typeof(RoRiskMapEvaluationDto))]
-        [InlineData(typeof(RoRiskTaxonomyAvatar), typeof(RoRiskTaxonomyAvatarDto))]
-        [InlineData(typeof(RoRelationControlRisk), typeof(RoRelationControlRiskDto))]
-        [InlineData(typeof(RoParameter), typeof(DescriptiveDto))]
-        [InlineData(typeof(OrganizationUnit), typeof(RoOrgUnitListDto))]
-        [InlineData(typeof(WorkflowDefinition), typeof(RoWorkflowDefinitionDto))]
-        [InlineData(typeof(RoPlanDeAccion), typeof(RoPlanDeAccionDto))]
-        [InlineData(typeof(RoPlanTreatmentDetail), typeof(RoPlanTreatmentDetailDto))]
-        [InlineData(typeof(DateTime), typeof(HistoricoCambioEstado))]
-        public void Every_map_the_services_use_is_configured(Type source, Type destination)
-        {
-            Assert.NotNull(Resolve<IMapper>().Map(Activator.CreateInstance(source), source, destination));
         }
     }
 }

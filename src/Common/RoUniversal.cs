@@ -52,15 +52,10 @@ namespace Peltafen.Compliance.RoModule.Universal
         }
     }
 
-    public interface IRoOrganizationService
-    {
-        Task<OrganizationUnit[]> ResolveToArray(int tenantId);
-    }
-
     /// <summary>
     /// The organization units a tenant's controls and risks can be assigned to.
     /// </summary>
-    public class RoOrganizationService : IRoOrganizationService, ITransientDependency
+    public class RoOrganizationService : ITransientDependency
     {
         private readonly IRepository<OrganizationUnit, long> _organizationUnitRepository;
 
@@ -77,14 +72,14 @@ namespace Peltafen.Compliance.RoModule.Universal
 
     public class RoOrganizationResolver : ITransientDependency
     {
-        private readonly IRoOrganizationService _organizationService;
+        private readonly RoOrganizationService _organizationService;
 
-        public RoOrganizationResolver(IRoOrganizationService organizationService)
+        public RoOrganizationResolver(RoOrganizationService organizationService)
         {
             _organizationService = organizationService;
         }
 
-        public IRoOrganizationService GetAvailableOrganizationService()
+        public RoOrganizationService GetAvailableOrganizationService()
         {
             return _organizationService;
         }

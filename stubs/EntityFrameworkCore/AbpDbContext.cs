@@ -18,8 +18,7 @@ namespace Abp.EntityFrameworkCore
 {
     /// <summary>
     /// ISoftDelete/IMustHaveTenant filters are added at model finalizing, so where (or whether) a derived OnModelCreating
-    /// calls the base does not matter; an overriding ConfigureConventions must call the base. An anonymous
-    /// HasQueryFilter of a derived context replaces the named "AbpDataFilters" filter (EF Core 10 cannot mix them).
+    /// calls the base does not matter; an overriding ConfigureConventions must call the base.
     /// </summary>
     public abstract class AbpDbContext : DbContext
     {
@@ -152,7 +151,7 @@ namespace Abp.EntityFrameworkCore
             {
                 foreach (var entityType in modelBuilder.Metadata.GetEntityTypes().ToList())
                 {
-                    if (entityType.BaseType != null || entityType.IsOwned() || entityType.GetDeclaredQueryFilters().Any(f => f.IsAnonymous))
+                    if (entityType.BaseType != null)
                     {
                         continue;
                     }
