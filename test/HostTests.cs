@@ -28,18 +28,12 @@ namespace Peltafen.Compliance.Tests
                 var anonymous = await client.PostAsync(url, Json("{}"));
                 Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
 
-                var create = new HttpRequestMessage(HttpMethod.Post, "/api/services/app/RoControles/CreateOrUpdateControl")
-                {
-                    Content = Json("{\"code\":\"C-1\",\"nombre\":\"Backups\",\"organizaciones\":[1]}")
-                };
-                create.Headers.Add("X-Tenant-Id", "1");
-                create.Headers.Add("X-User-Id", "1");
-                Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(create)).StatusCode);
+                client.DefaultRequestHeaders.Add("X-Tenant-Id", "1");
+                client.DefaultRequestHeaders.Add("X-User-Id", "1");
+                var create = await client.PostAsync("/api/services/app/RoControles/CreateOrUpdateControl", Json("{\"code\":\"C-1\",\"nombre\":\"Backups\",\"organizaciones\":[1]}"));
+                Assert.Equal(HttpStatusCode.OK, create.StatusCode);
 
-                var list = new HttpRequestMessage(HttpMethod.Post, url) { Content = Json("{\"maxResultCount\":10}") };
-                list.Headers.Add("X-Tenant-Id", "1");
-                list.Headers.Add("X-User-Id", "1");
-                var body = await (await client.SendAsync(list)).Content.ReadAsStringAsync();
+                var body = await (await client.PostAsync(url, Json("{\"maxResultCount\":10}"))).Content.ReadAsStringAsync();
                 Assert.Contains("\"totalCount\":1", body);
                 Assert.Contains("\"name\":\"Backups\"", body);
             }
