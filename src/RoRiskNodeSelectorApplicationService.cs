@@ -44,15 +44,13 @@ namespace Peltafen.Compliance.RoModule
         }
 
         /// <summary>
-        /// Retrieve the root nodes (those with a default Id)
+        /// Retrieve the root nodes (those whose parent is the default root Id)
         /// </summary>
         /// <returns></returns>
         public async Task<RoRiskMapNodeOption[]> GetRootNodes()
         {
-            // Roots are the rows whose own id is the default root id, not rows whose parent is
-            // that id.
             var children = await _roRiskMapRepository.GetAll()
-                .Where(e => e.TenantId == AbpSession.GetTenantId() && e.Id == RoConsts.DefaultRootEntryId.ToString())
+                .Where(e => e.TenantId == AbpSession.GetTenantId() && e.ParentId == RoConsts.DefaultRootEntryId.ToString())
                 .ToArrayAsync();
 
             return children.Select(e => new RoRiskMapNodeOption(e)).ToArray();

@@ -176,7 +176,7 @@ namespace Peltafen.Compliance.Tests
             UsingDbContext(c => c.RoRiskMaps.AddRange(Node("0", null), Node("a", "0"), Node("a1", "a"), Node("a2", "a"), Node("a11", "a1"), Node("x", "a", tenant: 2)));
             var selector = Resolve<IRoRiskNodeSelectorApplicationSevice>();
 
-            Assert.Equal("0", JoinedIds(await selector.GetRootNodes()));
+            Assert.Equal("a", JoinedIds(await selector.GetRootNodes()));
             Assert.Equal("a1,a2", JoinedIds(await selector.GetChildren("a")));
             var tree = await selector.GetTreeForNodes(new RoGetRiskTreeInput { NodeIds = new[] { "a11", "a1", "x", "zz" } });
             Assert.Equal("a,a1,a11,a2", JoinedIds(tree, true));
