@@ -39,7 +39,6 @@ namespace Peltafen.Compliance.RoModule
 
         public const string RO_WORK_PLAN_STEP_FORM_TO_REJECTED = "RO.TRA.PLA.STP.REJ";
         public const string RO_WORK_PLAN_STEP_FORM_TO_COMPLETED = "RO.TRA.PLA.STP.COM";
-        public const string RO_WORK_TEST_CTRL_FORM_TO_NO_EFFECTIVE = "RO.TRA.TST.CTRL.NEF";
         public const string RO_WORK_TEST_EXEC_FORM_TO_EFFECTIVE = "RO.TRA.TST.EXE.EF";
         public const string RO_WORK_TEST_EXEC_FORM_TO_NO_EFFECTIVE = "RO.TRA.TST.EXE.NEF";
 

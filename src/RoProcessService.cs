@@ -187,7 +187,7 @@ namespace Peltafen.Compliance.RoModule
 
             plan.EstadoOperandoId = input.EstadoOperandoId;
 
-            if (input.WorkflowTransitionId == Constants.RO_WORK_TEST_CTRL_FORM_TO_NO_EFFECTIVE)
+            if (input.WorkflowTransitionId == Constants.RO_WORK_TEST_EXEC_FORM_TO_NO_EFFECTIVE)
             {
                 plan.Status = RoOperandStates.Opened.ToString();
                 plan.FechaRechazo = Clock.Now;

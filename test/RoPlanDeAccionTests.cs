@@ -95,7 +95,6 @@ namespace Peltafen.Compliance.Tests
         {
             var p1 = Plan(Tutelas);
             var p2 = Plan(GestionDeControl);
-            var p3 = Plan(GestionDeControl);
             UsingDbContext(c => c.Add(new RoControlEjecucion { Id = "X", TenantId = 1, PlanDeAccionId = p2.Id, StartDate = DateTime.Now.AddHours(-1) }));
             async Task<RoPlanDeAccion> Step(bool first, string id, string transition)
             {
@@ -114,8 +113,8 @@ namespace Peltafen.Compliance.Tests
             Assert.Equal("x", UsingDbContext(c => c.RoClobData.Find(plan.RoClobDataId).Content));
             var ejec = UsingDbContext(c => c.RoControlEjecuciones.Find("X"));
             Assert.Equal(("RO.TRA.OPD.EXE.STP3.ACTE", true, true), (ejec.EstadoOperandoId, ejec.CierreLogFecha != null, ejec.Duration > TimeSpan.Zero));
-            plan = await Step(false, p3.Id, Constants.RO_WORK_TEST_CTRL_FORM_TO_NO_EFFECTIVE);
-            Assert.Equal(("Opened", true), (plan.Status, plan.FechaRechazo != null));
+            plan = await Step(false, p2.Id, Constants.RO_WORK_TEST_EXEC_FORM_TO_NO_EFFECTIVE);
+            Assert.Equal(("Opened", true, "Opened"), (plan.Status, plan.FechaRechazo != null, UsingDbContext(c => c.RoControlEjecuciones.Find("X")).Status));
         }
     }
 }
