@@ -566,6 +566,9 @@ namespace Peltafen.Compliance.RoModule
                 var cntx = CurrentUnitOfWork.GetDbContext<ComplianceDbContext>();
 
                 var ejec = await cntx.Set<RoControlEjecucion>().FirstOrDefaultAsync(c => c.Id == id);
+
+                if (ejec == null)
+                    throw new UserFriendlyException("Ejecución con identificador no existente");
                 
                 var clob = await cntx.Set<RoClobData>().FirstOrDefaultAsync(c => c.Id == ejec.RoClobDataId);
 
@@ -592,6 +595,9 @@ namespace Peltafen.Compliance.RoModule
 
                 var ejec = await cntx.Set<RoControlEjecucion>().FirstOrDefaultAsync(c => c.Id == id);
 
+                if (ejec == null)
+                    throw new UserFriendlyException("Ejecución con identificador no existente");
+
                 var history = new List<RoControlEjecucionDto>(); ;
 
                 while (ejec.PreviousControlEjecucionId != null)
@@ -599,6 +605,10 @@ namespace Peltafen.Compliance.RoModule
                     var prevEjecId = ejec.PreviousControlEjecucionId;
 
                     ejec = await cntx.Set<RoControlEjecucion>().FirstOrDefaultAsync(c => c.Id == prevEjecId);
+
+                    // A predecessor that is gone or filtered out ends the walk.
+                    if (ejec == null)
+                        break;
 
                     var dto = new RoControlEjecucionDto();
                     dto.Map(ejec);
@@ -624,6 +634,9 @@ namespace Peltafen.Compliance.RoModule
                 var cntx = CurrentUnitOfWork.GetDbContext<ComplianceDbContext>();
 
                 var control = await cntx.Set<RoControl>().Include(c => c.EjecucionActiva).Include(c => c.Organizaciones).ThenInclude(o => o.OrganizationUnit).FirstOrDefaultAsync(c => c.TenantId == tenantId && c.Id == controlId);
+
+                if (control == null)
+                    throw new UserFriendlyException("Control con identificador no existente");
                 
                 var selectedOUs = control.Organizaciones.Select( c => new {Id = c.Id, Name = c.Name }).ToArray();
 
@@ -692,6 +705,9 @@ namespace Peltafen.Compliance.RoModule
                 var cntx = CurrentUnitOfWork.GetDbContext<ComplianceDbContext>();
 
                 var control = await cntx.Set<RoControl>().FirstOrDefaultAsync(c => c.TenantId == tenantId && c.Id == controlId);
+
+                if (control == null)
+                    throw new UserFriendlyException("Control con identificador no existente");
 
                 var organization = await cntx.Set<RoControlInst>().Where(c => c.RoControlId == controlId && c.OrganizationUnit != null).Select(c => c.OrganizationUnit).ToArrayAsync();                
 

@@ -136,11 +136,12 @@ namespace Peltafen.Compliance.Tests
         [Fact]
         public async Task History_from_execution_lists_predecessors_nearest_first()
         {
-            UsingDbContext(c => c.RoControlEjecuciones.AddRange(Execution("a"), Execution("b", "a"), Execution("c", "b")));
+            UsingDbContext(c => c.RoControlEjecuciones.AddRange(Execution("a", "gone"), Execution("b", "a"), Execution("c", "b")));
 
             var h = await Service.GetEjecucionHistoryFromEjecucion("c");
 
             Assert.Equal(new[] { "b", "a" }, h.Select(x => x.Id));
+            await Assert.ThrowsAsync<Abp.UI.UserFriendlyException>(() => Service.GetEjecucionHistoryFromEjecucion("gone"));
         }
 
         [Fact]
