@@ -5,7 +5,6 @@ using Abp.Localization.Dictionaries.Xml;
 using Abp.Modules;
 using Abp.Reflection.Extensions;
 using Abp.Zero;
-using Castle.MicroKernel.Registration;
 
 namespace Peltafen.Compliance.RoModule
 {
@@ -31,8 +30,6 @@ namespace Peltafen.Compliance.RoModule
         public override void Initialize()
         {
             IocManager.RegisterAssemblyByConvention(typeof(RoCoreModule).GetAssembly());
-            // The convention takes only interfaces named within the class name, which the selector's misspelt one is not.
-            IocManager.IocContainer.Register(Component.For<IRoRiskNodeSelectorApplicationSevice>().ImplementedBy<RoRiskNodeSelectorApplicationService>().Named(nameof(IRoRiskNodeSelectorApplicationSevice)).LifestyleTransient());
         }
     }
 

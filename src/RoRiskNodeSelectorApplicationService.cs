@@ -19,7 +19,7 @@ namespace Peltafen.Compliance.RoModule
     /// </summary>
     [MultiTenancySide(MultiTenancySides.Tenant)]
     [AbpAuthorize(RoPermissionNames.Tenant_RiskMap)]
-    public class RoRiskNodeSelectorApplicationService : RoApplicationServiceBase, IRoRiskNodeSelectorApplicationSevice
+    public class RoRiskNodeSelectorApplicationService : RoApplicationServiceBase, IRoRiskNodeSelectorApplicationService
     {
         private readonly IRepository<RoRiskMap, string> _roRiskMapRepository;
 

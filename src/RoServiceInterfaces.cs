@@ -52,7 +52,7 @@ namespace Peltafen.Compliance.RoModule
         Task RegisterRiskEvaluation(RoRiskEvaluationEditInput input);
     }
 
-    public interface IRoRiskNodeSelectorApplicationSevice : IApplicationService
+    public interface IRoRiskNodeSelectorApplicationService : IApplicationService
     {
         Task<RoRiskMapNodeOption[]> GetChildren(string id);
         Task<RoRiskMapNodeOption[]> GetRootNodes();

@@ -174,7 +174,7 @@ namespace Peltafen.Compliance.Tests
         public async Task Selector_gives_roots_children_and_node_trees()
         {
             UsingDbContext(c => c.RoRiskMaps.AddRange(Node("0", null), Node("a", "0"), Node("a1", "a"), Node("a2", "a"), Node("a11", "a1"), Node("x", "a", tenant: 2)));
-            var selector = Resolve<IRoRiskNodeSelectorApplicationSevice>();
+            var selector = Resolve<IRoRiskNodeSelectorApplicationService>();
 
             Assert.Equal("a", JoinedIds(await selector.GetRootNodes()));
             Assert.Equal("a1,a2", JoinedIds(await selector.GetChildren("a")));
