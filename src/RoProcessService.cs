@@ -57,7 +57,7 @@ namespace Peltafen.Compliance.RoModule
             await cntx.SaveChangesAsync();
 
             // Built after the first save so the generated Id is part of the route.
-            var link = EntityRoutesHelper.Get(nameof(RoControlEjecucion), $"{ejec.Id}", $"{name}");
+            var link = EntityRoutesHelper.Get(nameof(RoControlEjecucion), ejec.Id, name);
             await EventBus.TriggerAsync(new EntityCreatedEventData<RoControlEjecucion>(ejec));
 
             // Save User's first Activity Log       
@@ -68,15 +68,15 @@ namespace Peltafen.Compliance.RoModule
             await cntx.SaveChangesAsync();
 
             // Warn             
-            await PublishUserNotification(tenantId, notifyClient, string.Format("Control execution {0} available at {1}.", $"{link}", control.UnidadOrganizativaId));
+            await PublishUserNotification(tenantId, notifyClient, string.Format("Control execution {0} available at {1}.", link, control.UnidadOrganizativaId));
 
             return new RoWorkItemCreationResult()
             {
                 WorkItemId = ejec.Id,
                 AlertType = RoAlertTypes.Info.ToString(),
                 AditionalData = string.Format("Control execution {0} created.", link),
-                  Message = $"{link}",
-                Url = EntityRoutesHelper.Get(nameof(RoControlEjecucion), $"{ejec.Id}", $"{name}"),
+                Message = link,
+                Url = EntityRoutesHelper.Get(nameof(RoControlEjecucion), ejec.Id, name),
                 SystemLogs = systemLogs,
                 Created = true
             };
@@ -91,7 +91,7 @@ namespace Peltafen.Compliance.RoModule
             // The active set mixes named constants with literal state ids; a new in-progress state
             // must be added here or executions in it are treated as inactive.
             var activeStates = new[] { Constants.RO_CTRL_EJEC_NUEVO, Constants.RO_CTRL_EJEC_STEP1, Constants.RO_CTRL_EJEC_STEP2, Constants.RO_STATUS_TO_BE_APPROVED, Constants.RO_STATUS_REJECTED, "RO.CON.OPD.EXE.STP3.DU", "RO.CON.OPD.EXE.STP3.EF", "RO.CON.OPD.EXE.STP4.APR", "RO.CON.OPD.EXE.STP4.DU" };
-            var query = cntx.RoControlEjecuciones.AsNoTracking().Where(x => x.TenantId == tenantId && x.ControlId == controlId && activeStates.Contains(x.EstadoOperandoId)) as IQueryable<RoControlEjecucion>;
+            var query = cntx.RoControlEjecuciones.AsNoTracking().Where(x => x.TenantId == tenantId && x.ControlId == controlId && activeStates.Contains(x.EstadoOperandoId));
             // Returns the first matching Id or null when the control has no execution in any of
             // the listed active states; with several active executions, which one comes back
             // depends on database order, since no ordering is applied.
@@ -277,7 +277,7 @@ namespace Peltafen.Compliance.RoModule
             // Saved before the link and event so the evaluation has its generated Id.
             await cntx.SaveChangesAsync();
 
-            var link = EntityRoutesHelper.Get(nameof(RoRiskMapEvaluation), $"{eval.Id}", $"{name}");
+            var link = EntityRoutesHelper.Get(nameof(RoRiskMapEvaluation), eval.Id, name);
             await EventBus.TriggerAsync(new EntityCreatedEventData<RoRiskMapEvaluation>(eval));
 
 
@@ -287,7 +287,7 @@ namespace Peltafen.Compliance.RoModule
                 AlertType = RoAlertTypes.Info.ToString(),
                 AditionalData = string.Format("Evaluation for {0} created.", link),
                 Message = string.Format("Evaluation for {0} created.", link),
-                Url = EntityRoutesHelper.Get(nameof(RoRiskMapEvaluation), $"{eval.Id}", $"{name}"),
+                Url = EntityRoutesHelper.Get(nameof(RoRiskMapEvaluation), eval.Id, name),
                 SystemLogs = systemLogs,
                 Created = true
             };
@@ -413,8 +413,8 @@ namespace Peltafen.Compliance.RoModule
 
             // The plan is not saved yet, but its Id was given on Add, so the link points to the
             // record saved below.
-            var url = EntityRoutesHelper.Get(nameof(RoPlanDeAccion), $"{planDeAccion.Id}", $"{planDeAccion.Nombre}");
-            var message = $"A new unassigned action plan has been created.";
+            var url = EntityRoutesHelper.Get(nameof(RoPlanDeAccion), planDeAccion.Id, planDeAccion.Nombre);
+            var message = "A new unassigned action plan has been created.";
             await PublishNotification("RoPlanDeAccion", message, new Abp.UserIdentifier(null, 1), url);
             // With no manager found, UserIds is null instead of an empty list.
             var rrnawEvent = new RoRiskNoActionWarning() { TenantId = planDeAccion.TenantId, Message = message, Severity = Abp.Notifications.NotificationSeverity.Warn, UserIds = users.Any() ? users : null };

@@ -120,12 +120,12 @@ namespace Peltafen.Compliance.RoModule
                         {
                             Action = RoModuleStatus.MODIFICATED,
                             DateTime = DateTime.Now,
-                            Modifications = $"Configuración inicial de riesgo",
+                            Modifications = "Configuración inicial de riesgo",
                             UserId = AbpSession.UserId,
                             TenantId = AbpSession.TenantId,
                             RelatedObjectId = node != null ? node.Id : "",
                             RelatedObjectTypeName = typeof(RoRiskMap).AssemblyQualifiedName,
-                            EntityInfo = node.Id.ToString(),
+                            EntityInfo = node.Id,
                             EntityLabel = node.Name,
                             ConsolidatedId = guid.ToString()
                         }
@@ -390,7 +390,7 @@ namespace Peltafen.Compliance.RoModule
             using var cntx = GetDbContext(MultiTenancySides.Tenant);
 
             // The loaded node is not used. The charts are built from input.Id alone.
-            var node = await cntx.RoRiskMaps.FindAsync(input.Id as object);
+            var node = await cntx.RoRiskMaps.FindAsync(input.Id);
 
             var mf = await JsonHistoryService.GetEvolutionHistoryChartFlat(cntx, input.Id, rme => rme.InherentMagnitude, rme => rme.Moment);
             var rf = await JsonHistoryService.GetEvolutionHistoryChartFlat(cntx, input.Id, rme => rme.ConsolidatedMagnitude, rme => rme.Moment);
@@ -500,7 +500,7 @@ namespace Peltafen.Compliance.RoModule
                 var parents = cntx.RoRiskMaps.Where(c => 
                     parentIds.Contains(c.Id)
                     && (input.IncludeDeleted || !c.IsDeleted))
-                    .Include(c => ((RoRiskMap)c).Evaluations)
+                    .Include(c => c.Evaluations)
                     .AsNoTracking()
                     .AsEnumerable()
                     .Where(c => c.Evaluations.Any(e => e.TotalLevel == input.TotalLevel && e.Year == input.Year))
