@@ -115,7 +115,7 @@ namespace Peltafen.Compliance.RoModule
 
                 // riskIdsQuery is still a query here, so the lookup is composed into one database
                 // round trip.
-                RoRiskMap[] srRiskMap = await cntx.RoRiskMaps
+                RoRiskMap[] risks = await cntx.RoRiskMaps
                     .AsNoTracking()
                     .Where(rr => riskIdsQuery.Contains(rr.Id))
                     .Include(rr => rr.PriorEvaluation)
@@ -123,9 +123,8 @@ namespace Peltafen.Compliance.RoModule
                     .Include(rr => rr.ResEvaluation)
                     .Include(rr => rr.CurrentEvaluation)
                     .ToArrayAsync();
-                var result = srRiskMap;
 
-                RoRiskMapDto[] dtoArray = ObjectMapper.Map<RoRiskMapDto[]>(result);
+                RoRiskMapDto[] dtoArray = ObjectMapper.Map<RoRiskMapDto[]>(risks);
 
                 // Gathers the evaluations referenced by risk events of these risks, so the loop
                 // below can find them in memory.
@@ -311,11 +310,11 @@ namespace Peltafen.Compliance.RoModule
             if (organizaciones == null || organizaciones.Length == 0)
                 throw new UserFriendlyException("Debe seleccionar al menos una organización o área para el control " + input.Nombre);
 
-            List<RoControlInst> riskInstances = await cntx.RoControlInst.Where( ri => ri.RoControlId == input.Control.Id ).ToListAsync();
+            List<RoControlInst> controlInstances = await cntx.RoControlInst.Where( ri => ri.RoControlId == input.Control.Id ).ToListAsync();
 
 
             // Instances whose unit is no longer in the requested list.
-            var idsToDelete = riskInstances.Where( c => !organizaciones.Contains((int)c.OrganizationUnitId) ).Select( c => c.Id );
+            var idsToDelete = controlInstances.Where( c => !organizaciones.Contains((int)c.OrganizationUnitId) ).Select( c => c.Id );
 
             if ( idsToDelete.Count() > 0 )
             {
@@ -334,7 +333,7 @@ namespace Peltafen.Compliance.RoModule
             // input does not duplicate an existing link.
             foreach ( var org in organizaciones )
             {
-                if (riskInstances.Any( c => c.OrganizationUnitId == org ))
+                if (controlInstances.Any( c => c.OrganizationUnitId == org ))
                     continue;
 
                 await _roControlRepository.EnsureCollectionLoadedAsync(input.Control, rm => rm.Organizaciones, () => CurrentUnitOfWork.GetDbContext<ComplianceDbContext>());
@@ -377,20 +376,18 @@ namespace Peltafen.Compliance.RoModule
 
             var code = input.Code;
 
-            bool flag;
+            bool codeTaken;
 
             // The loop checks each candidate before use. Two creations running at the same time
             // could still both see the same code as free.
             do
             {
-                var tmp = await cntx.RoControls.FirstOrDefaultAsync(c => c.TenantId == tenantId && c.Code == code);
+                codeTaken = await cntx.RoControls.FirstOrDefaultAsync(c => c.TenantId == tenantId && c.Code == code) != null;
 
-                flag = tmp != null;
-
-                if (flag)
+                if (codeTaken)
                     code = await GetNextCode(tenantId, RoConsts.CODE_SCHEMA_CONTROL);
 
-            } while (flag);
+            } while (codeTaken);
 
             var newControl = new RoControl()
             {
@@ -414,8 +411,6 @@ namespace Peltafen.Compliance.RoModule
                 MitigatesAvailability = input.MitigatesAvailability
             };
 
-            var oRepo = CurrentUnitOfWork.GetDbContext<ComplianceDbContext>().RoControlInst;
-
             int[] ous = input.Organizaciones;
 
             // Checked after both codes are drawn but before insert, so a rejected request leaves
@@ -427,7 +422,7 @@ namespace Peltafen.Compliance.RoModule
             await _roControlRepository.InsertAndSaveSessionAsync(newControl);
 
             foreach (var orgId in ous)
-                await oRepo.AddAndSaveSessionAsync(new RoControlInst
+                await cntx.RoControlInst.AddAndSaveSessionAsync(new RoControlInst
                 {
                     OrganizationUnitId = orgId,
                     RoControl = newControl
@@ -509,7 +504,7 @@ namespace Peltafen.Compliance.RoModule
 
                 int[] organizaciones = control.Organizaciones.Select(o => (int)o.OrganizationUnitId).ToArray();
 
-                RoControlEditDto roControlEditDto = new RoControlEditDto
+                return new RoControlEditDto
                 {
                     Control = dto,
                     Probabilidades = GetProbabilidades(descriptives[TableIndices.Impactos]),
@@ -517,8 +512,6 @@ namespace Peltafen.Compliance.RoModule
                     CategoriasControl = categorias,
                     Organizaciones = organizaciones
                 };
-
-                return roControlEditDto;
             }
         }
 
@@ -551,9 +544,7 @@ namespace Peltafen.Compliance.RoModule
         {
             var tenantId = GetCurrentTenantOrCrash();
 
-            var id = await _roProcessService.GetActiveControlEjecucionIdForControlAsync(tenantId, controlId);
-
-            return id;
+            return await _roProcessService.GetActiveControlEjecucionIdForControlAsync(tenantId, controlId);
         }
 
         [HttpGet]
@@ -598,7 +589,7 @@ namespace Peltafen.Compliance.RoModule
                 if (ejec == null)
                     throw new UserFriendlyException("Ejecución con identificador no existente");
 
-                var history = new List<RoControlEjecucionDto>(); ;
+                var history = new List<RoControlEjecucionDto>();
 
                 while (ejec.PreviousControlEjecucionId != null)
                 {

@@ -95,8 +95,7 @@ namespace Peltafen.Compliance.RoModule
             // Returns the first matching Id or null when the control has no execution in any of
             // the listed active states; with several active executions, which one comes back
             // depends on database order, since no ordering is applied.
-            var ejec = await query.Select(x => x.Id).FirstOrDefaultAsync();
-            return ejec;
+            return await query.Select(x => x.Id).FirstOrDefaultAsync();
         }
         public async Task RegisterControlEjecucionAsync(int tenantId, long userId, RoControlEjecucionEditInput input)
         {
@@ -302,10 +301,8 @@ namespace Peltafen.Compliance.RoModule
             var activeStates = new[] { Constants.RO_RISK_EVAL_NUEVA, Constants.RO_RISK_EVAL_STEP1, Constants.RO_RISK_EVAL_STEP2, "RO.CON.EMR.EVA.STP3.DU", "RO.CON.EMR.EVA.STP3.EF" };
             // Same rule as for control executions: null when nothing is active, and no ordering,
             // so any one of several active evaluations may be returned.
-            var eval = await cntx.RoRiskMapEvaluations.AsNoTracking().Where(x => x.TenantId == tenantId && activeStates.Contains(x.EstadoOperandoId) && x.NodeId == riskId)
+            return await cntx.RoRiskMapEvaluations.AsNoTracking().Where(x => x.TenantId == tenantId && activeStates.Contains(x.EstadoOperandoId) && x.NodeId == riskId)
                 .Select(x => x.Id).FirstOrDefaultAsync();
-
-            return eval;
         }
 
         public async Task<long?> GetNodeResponsibleOUIdAsync(RoRiskMap node)
@@ -400,8 +397,8 @@ namespace Peltafen.Compliance.RoModule
             // Goes through the units of the acting user; if several members hold a role ending in
             // LevelProcessManager, the last one found becomes the recipient.
             long? systemUserId = null;
-            var surroledUser = await UserManager.GetUsersInOrganizationUnitByUserIdAsync(userId);
-            foreach (var u in surroledUser)
+            var unitMembers = await UserManager.GetUsersInOrganizationUnitByUserIdAsync(userId);
+            foreach (var u in unitMembers)
             {
                 var roleUser = await UserManager.GetUserByIdAsync(u.UserId);
                 var roles = await UserManager.GetRolesAsync(roleUser);
@@ -417,9 +414,9 @@ namespace Peltafen.Compliance.RoModule
             var message = "A new unassigned action plan has been created.";
             await PublishNotification("RoPlanDeAccion", message, new Abp.UserIdentifier(null, 1), url);
             // With no manager found, UserIds is null instead of an empty list.
-            var rrnawEvent = new RoRiskNoActionWarning() { TenantId = planDeAccion.TenantId, Message = message, Severity = Abp.Notifications.NotificationSeverity.Warn, UserIds = users.Any() ? users : null };
+            var noActionWarning = new RoRiskNoActionWarning() { TenantId = planDeAccion.TenantId, Message = message, Severity = Abp.Notifications.NotificationSeverity.Warn, UserIds = users.Any() ? users : null };
 
-            await EventBus.TriggerAsync(rrnawEvent);
+            await EventBus.TriggerAsync(noActionWarning);
             }
 
             await cntx.SaveChangesAsync();
@@ -439,9 +436,7 @@ namespace Peltafen.Compliance.RoModule
 
         private async Task<ComplianceDbContext> GetDbContextAsync()
         {
-            var manager = LocalIocManager.Resolve<IDbContextProvider<ComplianceDbContext>>();
-            var cntx = await manager.GetDbContextAsync(MultiTenancySides.Tenant);
-            return cntx;
+            return await LocalIocManager.Resolve<IDbContextProvider<ComplianceDbContext>>().GetDbContextAsync(MultiTenancySides.Tenant);
         }
 
         private async Task<User> GetUserWithAccessAsync(ComplianceDbContext cntx, long userId, int tenantId)
@@ -500,27 +495,24 @@ namespace Peltafen.Compliance.RoModule
             await SendOrQueueEmail(users, message);
         }
 
-        private async Task AddUserActivityAsync(ComplianceDbContext cntx, RoWorkItem note, User user, string[] messages)
+        private async Task AddUserActivityAsync(ComplianceDbContext cntx, RoWorkItem workItem, User user, string[] messages)
         {
-            var now = Clock.Now;
-            var noteType = typeof(RoWorkItem).Name;
-            var userId = user.Id;
 
             // The first message becomes the activity name and system log; the rest are joined into
             // the description. With an empty array the name is null and the description empty.
             var log = messages.FirstOrDefault();
-            var note1 = new RoWorkItem
+            var activity = new RoWorkItem
             {
-                TenantId = note.TenantId,
-                UserId = userId,
-                ParentId = note.Id,
-                EstadoOperandoId = note.EstadoOperandoId,
+                TenantId = workItem.TenantId,
+                UserId = user.Id,
+                ParentId = workItem.Id,
+                EstadoOperandoId = workItem.EstadoOperandoId,
                 Nombre = log,
                 Description = String.Join(@$", {Environment.NewLine}", messages.Skip(1).ToArray()),
                 SystemLog = $"{log} UTC",
-                Tipo = noteType,
-                CreationTime = now,
-                UnidadOrganizativaId = note.UnidadOrganizativaId,
+                Tipo = typeof(RoWorkItem).Name,
+                CreationTime = Clock.Now,
+                UnidadOrganizativaId = workItem.UnidadOrganizativaId,
                 Status = RoOperandStates.Created.ToString(),
                 Participants = new List<RoWorkItemParticipant>
                 {
@@ -528,12 +520,12 @@ namespace Peltafen.Compliance.RoModule
                     {
                         // The acting user is recorded as owner of the new activity entry.
                         Role = RoParticipantRole.Owner.ToString(),
-                        UserId = userId
+                        UserId = user.Id
                     }
                 }
             };
 
-            await cntx.Actividades.AddAsync(note1);
+            await cntx.Actividades.AddAsync(activity);
         }
 
         #endregion

@@ -100,11 +100,11 @@ namespace Peltafen.Compliance.RoModule
                     // ParentId is set and greater than -1, otherwise against its own Id. So
                     // typifications sharing one parent add duplicate rows with the same
                     // ParameterId.
-                    foreach (var tipification in processTypifications) 
+                    foreach (var typification in processTypifications) 
                     {
                         node.RiskMapNodeTypifications.Add(new RoRiskMapNodeTypification 
                         {
-                            ParameterId = tipification.ParentId != null && tipification.ParentId > -1 ? tipification.ParentId : tipification.Id,
+                            ParameterId = typification.ParentId != null && typification.ParentId > -1 ? typification.ParentId : typification.Id,
                         });
                     }
 
@@ -169,8 +169,7 @@ namespace Peltafen.Compliance.RoModule
                         List<RoRelationControlRiskDto> relationControlRiskDtos = new List<RoRelationControlRiskDto>();
                         foreach(var relation in relations)
                         {
-                            var dtoReator = ObjectMapper.Map<RoRelationControlRiskDto>(relation);
-                            relationControlRiskDtos.Add(dtoReator);
+                            relationControlRiskDtos.Add(ObjectMapper.Map<RoRelationControlRiskDto>(relation));
                         }
                         res.RelationControlRisk = relationControlRiskDtos;
                     }
@@ -295,8 +294,7 @@ namespace Peltafen.Compliance.RoModule
 
             }
 
-            var res = ObjectMapper.Map<RoRiskMapDto>(node);
-            return res;
+            return ObjectMapper.Map<RoRiskMapDto>(node);
 
         }
 
@@ -304,11 +302,10 @@ namespace Peltafen.Compliance.RoModule
         public async Task<RoRiskMapNodeEditDto> GetRiskMapNodeEditData(RoRiskMapNodeEditInput input)
         {
             using var cntx = GetDbContext(MultiTenancySides.Tenant);
-            var map = input.WithId;
             RoRiskMap node;
             // Without WithId an empty unsaved node is returned, so the form still gets every
             // lookup list.
-            if (map)
+            if (input.WithId)
             {
                 var include = new string[] { nameof(RoRiskMap.TaxonomyAvatars), nameof(RoRiskMap.RiskMapNodeTypifications) };
                 node = await cntx.RoRiskMaps.AsNoTracking().Include(include).FirstOrDefaultAsync(n => n.Id == input.Id);
@@ -320,7 +317,7 @@ namespace Peltafen.Compliance.RoModule
 
             
             var typifications = await cntx.RoParameters.Where(p => p.ValueType == ValueType.Typification).ToArrayAsync();
-            var div = await cntx.RoParameters.Where(p => p.ValueType == ValueType.Division).ToArrayAsync();
+            var divisions = await cntx.RoParameters.Where(p => p.ValueType == ValueType.Division).ToArrayAsync();
             var controls = await cntx.RoControls.ToListAsync();
             var orgUnits = await cntx.OrganizationUnits.Where(ou => ou.TenantId == cntx.TenantId).ToArrayAsync();
 
@@ -328,7 +325,7 @@ namespace Peltafen.Compliance.RoModule
             {
                 RiskMap = ObjectMapper.Map<RoRiskMapDto>(node),
                 TypificationValues = ObjectMapper.Map<Commons.DescriptiveDto[]>(typifications),
-                TypeValues = ObjectMapper.Map<Commons.DescriptiveDto[]>(div),
+                TypeValues = ObjectMapper.Map<Commons.DescriptiveDto[]>(divisions),
                 Owners = ObjectMapper.Map<Universal.RoOrgUnitListDto[]>(orgUnits),
                 Controls = ObjectMapper.Map<RoControlDto[]>(controls),
                 WorkflowDefinitions = ObjectMapper.Map<RoWorkflowDefinitionDto[]>(await cntx.WorkflowDefinitions.Include(ou => ou.ConsolidatedGroup).ToArrayAsync())
@@ -565,8 +562,7 @@ namespace Peltafen.Compliance.RoModule
         /// </summary>
         public async Task<RoWorkItemCreationResult> CreateEvaluation(RoCreateRiskEvaluationEditInput input)
         {
-            var res = await _roProcessService.CreateRiskEvaluationAsync(GetCurrentTenantOrCrash(), AbpSession.GetUserId(), input);
-            return res;
+            return await _roProcessService.CreateRiskEvaluationAsync(GetCurrentTenantOrCrash(), AbpSession.GetUserId(), input);
         }
 
         [HttpGet]
@@ -593,9 +589,7 @@ namespace Peltafen.Compliance.RoModule
 
             // Only evaluations created in the current calendar year, by server local time, count
             // as active here.
-            var res = (await cntx.RoRiskMapEvaluations.Where(re => re.NodeId == riskId && re.Active && re.CreationTime.Year == DateTime.Now.Year).AsNoTracking().FirstOrDefaultAsync())?.Id;
-
-            return res;
+            return (await cntx.RoRiskMapEvaluations.Where(re => re.NodeId == riskId && re.Active && re.CreationTime.Year == DateTime.Now.Year).AsNoTracking().FirstOrDefaultAsync())?.Id;
         }
 
         [HttpGet]
@@ -612,7 +606,7 @@ namespace Peltafen.Compliance.RoModule
 
             var unit = userUnitId != null ? await cntx.OrganizationUnits.Where(ou => ou.Id == userUnitId).FirstOrDefaultAsync() : null;
 
-            var res = new RoCreateRiskEvaluationEditDto
+            return new RoCreateRiskEvaluationEditDto
             {
                 Name = AppLocales.Taxonomy.WorkItem_Assessment + $" '{risk.Name}'",
                 Title = AppLocales.Taxonomy.WorkItem_Assessment,
@@ -633,8 +627,6 @@ namespace Peltafen.Compliance.RoModule
                 ConsolidatedMagnitude = risk.TaxonomyAvatars.First(a => a.ScoreType == Ro.RiskScoreType.Impact).Score,
                 Year = DateTime.Now.Year
             };
-
-            return res;
         }
 
         [HttpGet]
@@ -643,9 +635,9 @@ namespace Peltafen.Compliance.RoModule
             using var cntx = GetDbContext(MultiTenancySides.Tenant);
             // The hierarchy is followed from risk to parent to grandparent. Any missing level, or
             // an unknown id, throws below.
-            var eval = (await cntx.RoRiskMapEvaluations.Where(re => re.Id == id).Include(re => re.Node.Parent.Parent).AsNoTracking().FirstOrDefaultAsync());
+            var eval = await cntx.RoRiskMapEvaluations.Where(re => re.Id == id).Include(re => re.Node.Parent.Parent).AsNoTracking().FirstOrDefaultAsync();
             
-            var ret = new RoRiskEvaluationDto
+            return new RoRiskEvaluationDto
             {
                 Mitigat = eval.Node.Parent.Parent.Name,
                 Category = eval.Node.Parent.Name,
@@ -654,8 +646,6 @@ namespace Peltafen.Compliance.RoModule
                 MagnitudeResidual = eval.ConsolidatedMagnitude,
                 ProbabilityResidual = eval.ConsolidatedProbability
             };
-          
-            return ret;
         }
 
         [HttpGet]
@@ -666,14 +656,13 @@ namespace Peltafen.Compliance.RoModule
 
             // Audit logs are filtered in memory after loading every evaluation of the node. Only
             // evaluations completed before now count as history.
-            var children = (await cntx.RoRiskMapEvaluations.Where(re => re.NodeId == evaluation.NodeId).Include(re => re.RiskMapEvaluationAuditLogs).AsNoTracking().ToListAsync())
+            var history = (await cntx.RoRiskMapEvaluations.Where(re => re.NodeId == evaluation.NodeId).Include(re => re.RiskMapEvaluationAuditLogs).AsNoTracking().ToListAsync())
                 .Where(re => re.RiskMapEvaluationAuditLogs.Any(a => a.Action == RoModuleStatus.COMPLETED && a.Moment < DateTime.Now)).ToArray();
-            if (children == null || children.Length == 0)
+            if (history == null || history.Length == 0)
             {
-                children = new RoRiskMapEvaluation[] { evaluation }; // no history: fall back to the base evaluation
+                history = new RoRiskMapEvaluation[] { evaluation }; // no history: fall back to the base evaluation
             }
-            var res = ObjectMapper.Map<RoRiskMapEvaluationDto[]>(children);
-            return res;
+            return ObjectMapper.Map<RoRiskMapEvaluationDto[]>(history);
         }
 
         [HttpPost]

@@ -33,11 +33,11 @@ namespace Peltafen.Compliance.RoModule
 
             // The count is taken before paging so the client receives the full total across all
             // pages.
-            var temp = await baseQuery.CountAsync();
+            var totalCount = await baseQuery.CountAsync();
             // Newest first; the skip comes from the input's paging values.
             var result = await baseQuery.OrderByDescending(e => e.CreationTime).Skip(input.SkipCount()).Take(input.MaxResultCount).ToListAsync();        
 
-            return new PagedResultDto<RoControlEjecucionDto>(temp, result.Select(e => new RoControlEjecucionDto(e)).ToArray());
+            return new PagedResultDto<RoControlEjecucionDto>(totalCount, result.Select(e => new RoControlEjecucionDto(e)).ToArray());
         }
 
         [HttpPost]
@@ -51,10 +51,10 @@ namespace Peltafen.Compliance.RoModule
 
             SetPendingTasksFilters(ref baseQuery, input);
 
-            var temp = await baseQuery.CountAsync();
+            var totalCount = await baseQuery.CountAsync();
             var result = await baseQuery.OrderByDescending(e => e.CreationTime).Skip(input.SkipCount()).Take(input.MaxResultCount).ToListAsync();
 
-            return new PagedResultDto<RoPlanDeAccionDto>(temp, result.Select(e => new RoPlanDeAccionDto(e)).ToArray());
+            return new PagedResultDto<RoPlanDeAccionDto>(totalCount, result.Select(e => new RoPlanDeAccionDto(e)).ToArray());
         }
 
         [HttpPost]
@@ -68,10 +68,10 @@ namespace Peltafen.Compliance.RoModule
 
             SetPendingTasksFilters(ref baseQuery, input);
 
-            var temp = await baseQuery.CountAsync();
+            var totalCount = await baseQuery.CountAsync();
             var result = await baseQuery.OrderByDescending(e => e.CreationTime).Skip(input.SkipCount()).Take(input.MaxResultCount).ToListAsync();
 
-            return new PagedResultDto<RoRiskMapEvaluationDto>(temp, result.Select(e => new RoRiskMapEvaluationDto(e)).ToArray());
+            return new PagedResultDto<RoRiskMapEvaluationDto>(totalCount, result.Select(e => new RoRiskMapEvaluationDto(e)).ToArray());
         }
 
         /// <summary>

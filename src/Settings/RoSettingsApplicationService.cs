@@ -32,12 +32,10 @@ namespace Peltafen.Compliance.RoModule.Settings
             // output.
             var workflows = await context.WorkflowDefinitions.Where(e => e.TenantId == tenantId).ToArrayAsync();
 
-            var output = new RoSettingsEditDto()
+            return new RoSettingsEditDto()
             {
                 AnalysisSettings = await CollectSettings(context, tenantId)
             };
-
-            return output;
         }
 
         /// <summary>
