@@ -74,10 +74,6 @@ namespace Peltafen.Compliance.RoModule.Ro
     }
 }
 
-namespace Peltafen.Compliance.Exceptions
-{
-}
-
 namespace Peltafen.Compliance.Configuration
 {
     public static class RoRiskEvaluationSettingNames

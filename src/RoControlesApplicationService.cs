@@ -13,7 +13,6 @@ using Microsoft.EntityFrameworkCore;
 using Peltafen.Compliance.Commons;
 using Peltafen.Compliance.Dto;
 using Peltafen.Compliance.EntityFrameworkCore;
-using Peltafen.Compliance.Exceptions;
 using Peltafen.Compliance.Ro;
 using Peltafen.Compliance.RoModule.Operational;
 using Peltafen.Compliance.RoModule.Parametrization;

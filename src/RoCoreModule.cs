@@ -1,5 +1,4 @@
 using Abp.AutoMapper;
-using Abp.EntityFrameworkCore;
 using Abp.Localization.Dictionaries;
 using Abp.Localization.Dictionaries.Xml;
 using Abp.Modules;

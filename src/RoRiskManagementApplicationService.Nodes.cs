@@ -1,5 +1,4 @@
 using Abp.Domain.Repositories;
-using Abp.Runtime.Session;
 using Microsoft.EntityFrameworkCore;
 using Peltafen.Compliance.EntityFrameworkCore;
 using Peltafen.Compliance.RoModule.Parametrization;
