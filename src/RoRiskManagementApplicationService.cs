@@ -344,7 +344,7 @@ namespace Peltafen.Compliance.RoModule
                     {
                         // Only typification parameters are searched, so a ParameterId pointing to
                         // a division is not found here and is skipped.
-                        var typificationFiltered = typificationsDescriptives.ToList().FirstOrDefault(p => p.Id == typification.ParameterId);
+                        var typificationFiltered = typificationsDescriptives.FirstOrDefault(p => p.Id == typification.ParameterId);
                         if (typificationFiltered != null)
                         {
                             switch (typification.TypificationType)
